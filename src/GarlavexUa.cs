@@ -30,9 +30,9 @@ namespace FenleVo
         /// alone on Dispose.
         /// </summary>
         private readonly bool _owns;
-        internal DataValue(IntPtr handle, bool owns = true)
+        internal DataValue(IntPtr handle, bool ownsHandle = true)
         {
-            Handle = handle; _owns = owns;
+            Handle = handle; _owns = ownsHandle;
         }
 
         /// <summary>

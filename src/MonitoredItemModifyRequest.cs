@@ -2,7 +2,7 @@ namespace FenleVo
 {
 
 /// <summary>ModifyMonitoredItem 异步入参.</summary>
-public sealed class MonitoredItemModifyRequest
+public sealed record MonitoredItemModifyRequest
 {
     public uint   MonitoredItemHandle { get; init; }
     /// <summary>-1 = 不变; ≥ 0 = 新采样间隔.</summary>

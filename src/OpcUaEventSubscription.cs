@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
-using FenleVo.Internal;
 
 namespace FenleVo
 {

@@ -1,5 +1,3 @@
-using FenleVo.Internal;
-
 namespace FenleVo
 {
     // ═══════════════════════════════════════════════════════════════

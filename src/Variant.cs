@@ -18,12 +18,12 @@ public sealed class Variant : IDisposable
     }
 
     //借用C库函数返回的Handle，不接管释放权。
-    internal Variant(IntPtr borrowed) : this(borrowed, owns: false) { }
+    internal Variant(IntPtr borrowed) : this(borrowed, ownsHandle: false) { }
 
-    internal Variant(IntPtr handle, bool owns)
+    internal Variant(IntPtr handle, bool ownsHandle)
     {
         Handle = handle;
-        _owns = owns;
+        _owns = ownsHandle;
     }
 
     /// <summary>Standard OPC UA built-in type ID.</summary>

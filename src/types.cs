@@ -80,6 +80,98 @@ namespace FenleVo
     public const string Delta                   = "i=11286"; // HistoryServerCapabilitiesType/AggregateFunctions/Delta
   }
 
+  public enum BuiltinType {
+    Null            = 0, 
+    Boolean         = 1, 
+    SByte           = 2, 
+    Byte            = 3, 
+    Int16           = 4, 
+    UInt16          = 5, 
+    Int32           = 6, 
+    UInt32          = 7, 
+    Int64           = 8, 
+    UInt64          = 9, 
+    Float           = 10, 
+    Double          = 11, 
+    String          = 12, 
+    DateTime        = 13, 
+    Guid            = 14, 
+    ByteString      = 15, 
+    XmlElement      = 16, 
+    NodeId          = 17, 
+    ExpandedNodeId  = 18, 
+    StatusCode      = 19, 
+    QualifiedName   = 20, 
+    LocalizedText   = 21, 
+    ExtensionObject = 22, 
+    DataValue       = 23, 
+    Variant         = 24, 
+    DiagnosticInfo  = 25, 
+  }
+
+  public enum AttributeId {
+    NodeId                  = 1, 
+    NodeClass               = 2, 
+    BrowseName              = 3, 
+    DisplayName             = 4, 
+    Description             = 5, 
+    WriteMask               = 6, 
+    UserWriteMask           = 7, 
+    IsAbstract              = 8, 
+    Symmetric               = 9, 
+    InverseName             = 10, 
+    ContainsNoLoops         = 11, 
+    EventNotifier           = 12, 
+    Value                   = 13, 
+    DataType                = 14, 
+    ValueRank               = 15, 
+    ArrayDimensions         = 16, 
+    AccessLevel             = 17, 
+    UserAccessLevel         = 18, 
+    MinimumSamplingInterval = 19, 
+    Historizing             = 20, 
+    Executable              = 21, 
+    UserExecutable          = 22, 
+    DataTypeDefinition      = 23, 
+    RolePermissions         = 24, 
+    UserRolePermissions     = 25, 
+    AccessRestrictions      = 26, 
+    AccessLevelEx           = 27, 
+  }
+
+  [Flags]
+  public enum NodeClass {
+    Unspecified   = 0, 
+    Object        = 1, 
+    Variable      = 2, 
+    Method        = 4, 
+    ObjectType    = 8, 
+    VariableType  = 16, 
+    ReferenceType = 32, 
+    DataType      = 64, 
+    View          = 128, 
+  }
+
+  public enum ServerState {
+    Running            = 0, 
+    Failed             = 1, 
+    NoConfiguration    = 2, 
+    Suspended          = 3, 
+    Shutdown           = 4, 
+    Test               = 5, 
+    CommunicationFault = 6, 
+    Unknown            = 7, 
+  }
+
+  public enum LogLevel {
+    Trace = 0, 
+    Debug = 1, 
+    Info  = 2, 
+    Warn  = 3, 
+    Error = 4, 
+    Fatal = 5, 
+  }
+
   public enum OpcUaEventCategory {
     Unknown             = 0,
     Connected           = 1, 
@@ -176,8 +268,8 @@ namespace FenleVo
     BadNodeIdUnknown = 0x80340000,
     BadNodeIdInvalid = 0x80330000,
     BadAttributeIdInvalid = 0x80350000,
-    BadNotReadable = 0x80380000,
-    BadNotWritable = 0x80390000,
+    BadNotReadable = 0x803A0000,
+    BadNotWritable = 0x803B0000,
     BadTypeMismatch = 0x80740000,
     BadMonitoredItemIdInvalid = 0x80420000,
     
@@ -188,10 +280,10 @@ namespace FenleVo
     GarlavexNotImplemented = 0x8f000006,
     
     // More standard codes
-    BadSecurityModeRejected = 0x80220000,
-    BadSecurityPolicyRejected = 0x80230000,
+    BadSecurityModeRejected = 0x80540000,
+    BadSecurityPolicyRejected = 0x80550000,
     BadNotSupported = 0x803D0000,
-    BadHistoryOperationUnsupported = 0x80690000,
+    BadHistoryOperationUnsupported = 0x80720000,
   }
 
   public enum StructureKind {
