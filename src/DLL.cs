@@ -316,6 +316,12 @@ internal static class DLL
     public static extern uint GarlavexUa_MonitoredItem_Delete(uint sub, uint mi);
 
     [DllImport(Lib, CallingConvention = Cc)]
+    public static extern uint GarlavexUa_Subscription_SetTriggering(uint sub, uint trigger_mi, IntPtr links_to_add, uint add_count, IntPtr links_to_remove, uint remove_count, IntPtr add_results, IntPtr remove_results);
+
+    [DllImport(Lib, CallingConvention = Cc)]
+    public static extern uint GarlavexUa_MonitoredItem_SetDataChangeFilter(uint sub, uint mi, int trigger, int deadband_type, double deadband_value);
+
+    [DllImport(Lib, CallingConvention = Cc)]
     public static extern uint GarlavexUa_Session_StartAutoPublish(uint h);
 
     [DllImport(Lib, CallingConvention = Cc)]
