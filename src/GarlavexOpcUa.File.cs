@@ -12,11 +12,11 @@ namespace FenleVo
     {
         // NodeId методов FileType по умолчанию
         private const string NID_Open_Type = "i=11580";        // Open
-        private const string NID_Read_Type = "i=11581";        // Read
-        private const string NID_Write_Type = "i=11582";       // Write
+        private const string NID_Read_Type = "i=11585";        // Read
+        private const string NID_Write_Type = "i=11588";       // Write
         private const string NID_Close_Type = "i=11583";       // Close
-        private const string NID_GetPosition_Type = "i=11588"; // GetPosition
-        private const string NID_SetPosition_Type = "i=11591"; // SetPosition
+        private const string NID_GetPosition_Type = "i=11590"; // GetPosition
+        private const string NID_SetPosition_Type = "i=11593"; // SetPosition
 
         private const int DEFAULT_CHUNK = 4096;
         private const uint SC_BadInvalidArgument = 0x80AB0000;

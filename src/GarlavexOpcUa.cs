@@ -16,14 +16,14 @@ namespace FenleVo
         private const string NID_Acknowledge        = "i=9111";
         private const string NID_Confirm            = "i=9113";
         private const string NID_AddComment         = "i=9029";
-        private const string NID_EnableCondition    = "i=2803";
-        private const string NID_DisableCondition   = "i=2805";
+        private const string NID_EnableCondition    = "i=9027";
+        private const string NID_DisableCondition   = "i=9028";
         private const string NID_ConditionRefresh   = "i=3875";
         private const string NID_ConditionRefresh2  = "i=12912";
         private const string NID_ServerObject       = "i=2253";
-        private const string NID_OneShotShelve      = "i=9211";
+        private const string NID_OneShotShelve      = "i=9212";
         private const string NID_TimedShelve        = "i=9213";
-        private const string NID_Unshelve           = "i=9215";
+        private const string NID_Unshelve           = "i=9211";
 
         private const uint SC_BadInvalidArgument      = 0x80AB0000u;
         private const uint SC_BadSecureChannelClosed  = 0x80860000u;

@@ -73,11 +73,11 @@ namespace FenleVo
     public const string Minimum                 = "i=2346"; // HistoryServerCapabilitiesType/AggregateFunctions/Minimum
     public const string Maximum                 = "i=2347"; // HistoryServerCapabilitiesType/AggregateFunctions/Maximum
     public const string Count                   = "i=2352"; // HistoryServerCapabilitiesType/AggregateFunctions/Count
-    public const string Total                   = "i=2348"; // HistoryServerCapabilitiesType/AggregateFunctions/Total
-    public const string StandardDeviationSample = "i=11427"; // HistoryServerCapabilitiesType/AggregateFunctions/StandardDeviationSample
+    public const string Total                   = "i=2344"; // HistoryServerCapabilitiesType/AggregateFunctions/Total
+    public const string StandardDeviationSample = "i=11426"; // HistoryServerCapabilitiesType/AggregateFunctions/StandardDeviationSample
     public const string TimeAverage             = "i=11285"; // HistoryServerCapabilitiesType/AggregateFunctions/TimeAverage
-    public const string Range                   = "i=2353"; // HistoryServerCapabilitiesType/AggregateFunctions/Range
-    public const string Delta                   = "i=11286"; // HistoryServerCapabilitiesType/AggregateFunctions/Delta
+    public const string Range                   = "i=2350"; // HistoryServerCapabilitiesType/AggregateFunctions/Range
+    public const string Delta                   = "i=2359"; // HistoryServerCapabilitiesType/AggregateFunctions/Delta
   }
 
   public enum BuiltinType {
