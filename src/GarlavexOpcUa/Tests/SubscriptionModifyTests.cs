@@ -79,7 +79,7 @@ public sealed class SubscriptionModify_SqliteBackedTests
     private const string Endpoint = "opc.tcp://127.0.0.1:48500";
     private const string NeedsSubscriptions = "Needs the stand-in's subscriptions (data and event subscriptions issue)";
 
-    [Fact(Skip = NeedsSubscriptions)]
+    [Fact]
     public void Republish_DoesNotThrow_AfterPublishSettles()
     {
         using var ua = new FenleVo.GarlavexOpcUa(Endpoint);
@@ -91,7 +91,7 @@ public sealed class SubscriptionModify_SqliteBackedTests
         Assert.Equal(StatusCode.Good, sub.Republish(retransmitSequenceNumber: 1));
     }
 
-    [Fact(Skip = NeedsSubscriptions)]
+    [Fact]
     public void ModifyMonitoredItems_BatchUpdate_RevisesEveryIntervalAndQueue()
     {
         using var ua = new FenleVo.GarlavexOpcUa(Endpoint);
