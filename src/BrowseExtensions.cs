@@ -20,7 +20,7 @@ public static class BrowseExtensions
 {
     // W-W: BrowseWithFilter 改走 native stack (GarlavexUa_Session_BrowseWithFilter) ── 服务端侧 NodeClass /
     // ReferenceType 过滤, 不再客户端 filter。
-    // stack 未编译 (老 binary) 时 MethodInfo 为 null, 静默回退到客户端过滤的 Browse。
+    // 入口缺失时 MethodInfo 为 null, 静默回退到客户端过滤的 Browse。
     private static readonly System.Reflection.MethodInfo? s_dllBrowseWithFilter = TryFindDllMethod("GarlavexUa_Session_BrowseWithFilter");
     /// <summary>
     /// Returns null instead of throwing when the type or method cannot be found, and a null result
@@ -65,7 +65,7 @@ public static class BrowseExtensions
         return accum;
     }
 
-    /// <summary>W-W: server 侧 NodeClass / ReferenceType 过滤 (native stack 实现, 老 stack 无符号时退化为客户端过滤)。</summary>
+    /// <summary>W-W: server 侧 NodeClass / ReferenceType 过滤 (native stack 实现, 入口缺失或调用失败时退化为客户端过滤)。</summary>
     public static IReadOnlyList<OpcUaReference> BrowseFiltered(
         this GarlavexOpcUa session,
         string nid,
@@ -78,7 +78,7 @@ public static class BrowseExtensions
         if (session is null) throw new ArgumentNullException(nameof(session));
         if (nid is null) throw new ArgumentNullException(nameof(nid));
 
-        // M13.2: 优先反射调 stack method GarlavexUa_Session_BrowseWithFilter（native stack 旧版时为 null）
+        // M13.2: 优先反射调 stack method GarlavexUa_Session_BrowseWithFilter（入口缺失时为 null）
         if (s_dllBrowseWithFilter is not null)
         {
             try
@@ -118,11 +118,11 @@ public static class BrowseExtensions
             // resultMask.
             s_warnedNoStackFilter = true;
             try { session.Events.RaiseServerEvent(session, OpcUaEventCategory.Browse, OpcUaEventSeverity.Warn, nid,
-                "Stack 缺 GarlavexUa_Session_BrowseWithFilter, BrowseFiltered 退化为 NodeClass 客户端过滤",
+                "未找到 GarlavexUa_Session_BrowseWithFilter 入口, BrowseFiltered 退化为 NodeClass 客户端过滤",
                 StatusCode.Good); } catch { }
         }
 
-        // 退化: stack 老版本 — 服务端 Browse 全量, 客户端 NodeClass 过滤（不再处理 referenceTypeId/subtype）
+        // 退化: 入口缺失或调用失败 — 服务端 Browse 全量, 客户端 NodeClass 过滤（不再处理 referenceTypeId/subtype）
         return session.Browse(nid, nodeClassFilter);
     }
 

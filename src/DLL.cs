@@ -171,6 +171,9 @@ internal static class DLL
     public static extern uint GarlavexUa_Session_BrowseNodes(uint h, IntPtr node_id_strs, uint count, int filter_node_class, IntPtr out_results);
 
     [DllImport(Lib, CallingConvention = Cc)]
+    public static extern uint GarlavexUa_Session_BrowseWithFilter(uint h, [MarshalAs(UnmanagedType.LPUTF8Str)] string node_id_str, int filter_node_class, int direction, [MarshalAs(UnmanagedType.LPUTF8Str)] string reference_type_id, int include_subtypes, uint result_mask, out IntPtr out_result);
+
+    [DllImport(Lib, CallingConvention = Cc)]
     public static extern uint GarlavexUa_Session_Publish(uint h, uint timeout_ms);
 
     [DllImport(Lib, CallingConvention = Cc)]
@@ -445,6 +448,12 @@ internal static class DLL
 
     [DllImport(Lib, CallingConvention = Cc)]
     public static extern uint GarlavexUa_Session_UnregisterNodes(uint h, IntPtr registered_node_ids, uint count);
+
+    [DllImport(Lib, CallingConvention = Cc)]
+    public static extern uint GarlavexUa_Session_ReadAttributeWithRange(uint h, [MarshalAs(UnmanagedType.LPUTF8Str)] string node_id_str, int attribute, [MarshalAs(UnmanagedType.LPUTF8Str)] string index_range, out IntPtr out_value);
+
+    [DllImport(Lib, CallingConvention = Cc)]
+    public static extern uint GarlavexUa_Session_WriteAttributeWithRange(uint h, [MarshalAs(UnmanagedType.LPUTF8Str)] string node_id_str, int attribute, [MarshalAs(UnmanagedType.LPUTF8Str)] string index_range, IntPtr variant);
 
     // ========== Variant extended types ==========
 

@@ -50,14 +50,14 @@ namespace FenleVo
                 {
                     s_warnedReadMissing = true;
                     try { ua.Events.RaiseServerEvent(ua, OpcUaEventCategory.Read, OpcUaEventSeverity.Warn,
-                        nodeId, "Stack 未提供 ReadAttributeWithRange, NumericRange 子数组读不可用",
+                        nodeId, "未找到 ReadAttributeWithRange 入口, NumericRange 子数组读不可用",
                         StatusCode.BadNotSupported); } catch { }
                 }
-                // Stack 未实现 — 抛 NotImplementedException, 调用方可以
+                // 入口缺失 — 抛 NotImplementedException, 调用方可以
                 // 先读整个数组再本地切片, 或者跳过 NumericRange 直接读。
                 throw new NotImplementedException(
-                    "Stack 未导出 ReadAttributeWithRange — 当前不支持 NumericRange 子数组读. 请在 C 层增加 " +
-                    "GarlavexUa_Session_ReadAttributeWithRange(handle, node_id, attr, index_range, out DataValue*) 后重试.");
+                    "未找到 GarlavexUa_Session_ReadAttributeWithRange(handle, node_id, attr, index_range, out DataValue*) 入口 — " +
+                    "NumericRange 子数组读不可用.");
             }
 
             try
@@ -117,12 +117,12 @@ namespace FenleVo
                 {
                     s_warnedWriteMissing = true;
                     try { ua.Events.RaiseServerEvent(ua, OpcUaEventCategory.Write, OpcUaEventSeverity.Warn,
-                        nodeId, "Stack 未提供 WriteAttributeWithRange, NumericRange 子数组写不可用",
+                        nodeId, "未找到 WriteAttributeWithRange 入口, NumericRange 子数组写不可用",
                         StatusCode.BadNotSupported); } catch { }
                 }
                 throw new NotImplementedException(
-                    "Stack 未导出 WriteAttributeWithRange — 当前不支持 NumericRange 子数组写. 请在 C 层增加 " +
-                    "GarlavexUa_Session_WriteAttributeWithRange(handle, node_id, attr, index_range, variant) 后重试.");
+                    "未找到 GarlavexUa_Session_WriteAttributeWithRange(handle, node_id, attr, index_range, variant) 入口 — " +
+                    "NumericRange 子数组写不可用.");
             }
 
             try

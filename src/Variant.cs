@@ -335,6 +335,7 @@ public sealed class Variant : IDisposable
         {
             case BuiltinType.Boolean: return AsBoolean?.ToString() ?? "null";
             case BuiltinType.String: return AsString ?? "null";
+            case BuiltinType.NodeId: return AsString ?? "null";
             case BuiltinType.DateTime: return AsDateTime?.ToString("o") ?? "null";
             case BuiltinType.Null: return "<null>";
             case BuiltinType.Int32: return AsInt32?.ToString() ?? AsDouble?.ToString() ?? "null";

@@ -639,6 +639,11 @@ int space_load(const char *path)
         free(pend[i].parent);
     }
     free(pend);
+    for (int b = 0; b < NBUCKETS; b++)              /* HasTypeDefinition to the types that exist */
+        for (node_t *nd = s_buckets[b]; nd; nd = nd->next) {
+            node_t *type = nd->type_def ? node_find(nd->type_def) : NULL;
+            if (type) node_add_ref(nd, R_HASTYPEDEFINITION, type);
+        }
     for (int i = 0; i < n_alarm_lines; i++) {
         char *tok[MAXTOK];
         int n = tokenize(alarm_lines[i], tok);

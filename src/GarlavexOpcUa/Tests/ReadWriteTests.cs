@@ -18,6 +18,7 @@ public sealed class ReadWriteTests
         Assert.Equal("Setpoint", node.DisplayName);
         Assert.Equal("Only the user operator may write it", node.Description);
         Assert.Equal(NodeClass.Variable, node.NodeClass);
+        Assert.Equal("i=11", node.DataTypeNodeId);
         Assert.True(node.IsReadable && node.IsWritable);
         Assert.False(ua.Nodes["ns=2;s=Demo.ReadOnly"].IsWritable);
         using (var v = node.Value) Assert.Equal(50.0, v.Value.AsDouble);
