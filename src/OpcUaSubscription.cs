@@ -115,11 +115,11 @@ public sealed class OpcUaSubscription : IDisposable
             _miCache[mi] = spec with { Mode = mode, QueueSize = queueSize, DiscardOldest = discardOldest, FilterDef = filter };
         if (mode != MonitoringMode.Reporting) { try { SetMode(mi, mode); } catch (Exception) { } }
         if (queueSize != 1 || !discardOldest) { try { ModifyItem(mi, samplingIntervalMs, queueSize, discardOldest); } catch (Exception) { } }
-        // 实验性：DataChangeFilter 通过反射尝试绑定；若 stack 不支持则仅回放缓存(供重建时还原)
+        // DataChangeFilter 经反射找到 DLL 的 GarlavexUa_MonitoredItem_SetDataChangeFilter 应用；失败时仅缓存
         if (filter is not null && !TryApplyDataChangeFilterReflect(mi, filter, out var fNote))
         {
             try { Session?.Events?.RaiseServerEvent(this, OpcUaEventCategory.Diagnostic,
-                OpcUaEventSeverity.Warn, nodeId, $"Stack 不支持 DataChangeFilter API ({fNote}), filter 仅缓存供重建用"); } catch { }
+                OpcUaEventSeverity.Warn, nodeId, $"DataChangeFilter 未生效 ({fNote}), filter 仅缓存"); } catch { }
         }
         return mi;
     }

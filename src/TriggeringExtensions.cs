@@ -44,7 +44,7 @@ public static class TriggeringExtensions
         int n = arr.Length;
         var results = new List<StatusCode>(n);
 
-        // 查 stack 是否暴露该方法(包装器未实现时返回 BadNotSupported)
+        // DLL 声明了 GarlavexUa_Subscription_SetTriggering; 找不到时(旧版包装器)返回 BadNotSupported
         var m = typeof(DLL).GetMethod("GarlavexUa_Subscription_SetTriggering",
             BindingFlags.Public | BindingFlags.Static);
         if (m == null)
@@ -54,7 +54,7 @@ public static class TriggeringExtensions
             {
                 sub.Session?.Events?.RaiseServerEvent(sub, OpcUaEventCategory.Diagnostic, OpcUaEventSeverity.Warn,
                     $"sub={sub.SubscriptionId}, triggerMi={triggerMi}",
-                    "Stack 未实现 GarlavexUa_Subscription_SetTriggering, Triggering 不可用",
+                    "DLL 未声明 GarlavexUa_Subscription_SetTriggering, Triggering 不可用",
                     StatusCode.BadNotSupported);
             }
             catch { /* 诊断上报失败不影响调用方 */ }

@@ -67,6 +67,7 @@ typedef struct out { uint32_t sub; msg_t m; struct out *next; } out_t;
 
 typedef struct {                /* a session's auto publish thread (session_t.subs) */
     pthread_t t;
+    session_t *s;
     int stop, detached;
     pthread_cond_t wake;
 } auto_t;
@@ -648,9 +649,9 @@ uint32_t GarlavexUa_Session_Publish(uint32_t h, uint32_t timeout_ms)
 
 static void *auto_thread(void *arg)
 {
-    session_t *s = arg;
+    auto_t *a = arg;
+    session_t *s = a->s;
     LOCK();
-    auto_t *a = s->subs;
     while (!a->stop) {
         int64_t now = now_filetime(), next = now + 100 * FT_PER_MS;
         out_t *list = NULL;
@@ -685,8 +686,9 @@ uint32_t GarlavexUa_Session_StartAutoPublish(uint32_t h)
     if (s && !s->subs) {
         auto_t *a = xcalloc(1, sizeof *a);
         pthread_cond_init(&a->wake, NULL);
+        a->s = s;
         s->subs = a;
-        pthread_create(&a->t, NULL, auto_thread, s);
+        pthread_create(&a->t, NULL, auto_thread, a);
     }
     UNLOCK();
     return s ? SC_GOOD : SC_INVALID_HANDLE;
