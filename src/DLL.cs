@@ -469,6 +469,9 @@ internal static class DLL
     [DllImport(Lib, CallingConvention = Cc)]
     public static extern int GarlavexUa_Variant_GetLocalizedText(IntPtr v, out IntPtr out_locale, out IntPtr out_text);
 
+    [DllImport(Lib, CallingConvention = Cc)]
+    public static extern int GarlavexUa_Variant_GetExtensionObject(IntPtr v, out IntPtr out_type_id, out IntPtr out_body, out int out_len);
+
     // ========== Variant arrays ==========
 
     [DllImport(Lib, CallingConvention = Cc)]

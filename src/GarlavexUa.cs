@@ -90,7 +90,7 @@ namespace FenleVo
 
     /// <summary>
     /// 一个 Structure DataType 的运行时定义，对应 OPC UA 节点 DataTypeDefinition
-    /// (属性 ID 27) 解析得到的结构描述。
+    /// (属性 ID 23) 解析得到的结构描述。
     /// </summary>
     public sealed class StructDefinition
     {
@@ -140,8 +140,8 @@ namespace FenleVo
     /// 把 ExtensionObject 体依据运行时的 DataTypeDefinition 解码成
     /// Dictionary&lt;string,object&gt;(以及可选的 POCO)。
     /// 
-    /// 原生层目前没有暴露 ExtensionObject 体，Decode 只返回一条状态说明；
-    /// 已有 body 时可以直接调用 DecodeBody。
+    /// Decode 从原生层取出 ExtensionObject 体和它的 DataType，交给 DecodeBody；
+    /// 已有 body 时也可以直接调用 DecodeBody。
     /// </summary>
     public sealed class StructDecoder
     {
@@ -153,7 +153,7 @@ namespace FenleVo
         /// Cast to AttributeId when reading a data type node, so the server returns its definition
         /// instead of its value.
         /// </summary>
-        private const int ATTR_DATA_TYPE_DEFINITION = 27;   // OPC UA AttributeId
+        private const int ATTR_DATA_TYPE_DEFINITION = 23;   // OPC UA AttributeId
 
         /// <summary>
         /// Reserved keys start with an underscore, which keeps them apart from field names and
@@ -198,11 +198,21 @@ namespace FenleVo
             // structure" from a decoded result.
             if (v.DataType != BuiltinType.ExtensionObject) return null;
 
-            // Returns a dictionary whose only entry is the status key, so the caller gets a
+            // The body goes to DecodeBody with its data type id. When that yields nothing, the result
+            // is a dictionary whose only entries are the status and type-id keys, so the caller gets a
             // non-null result that carries the explanation.
-            return new Dictionary<string, object?>(StringComparer.Ordinal)
+            string typeId = null;
+            byte[] body = null;
+            if (DLL.GarlavexUa_Variant_GetExtensionObject(v.Handle, out IntPtr typePtr, out IntPtr bodyPtr, out int len) != 0)
             {
-                [StatusKey] = "ExtensionObject body not exposed by native layer; wire DLL.GarlavexUa_Variant_GetExtensionObject() then route to DecodeBody()."
+                typeId = Marshal.PtrToStringUTF8(typePtr);
+                body = new byte[Math.Max(len, 0)];
+                if (len > 0) Marshal.Copy(bodyPtr, body, 0, len);
+            }
+            return DecodeBody(body, typeId) ?? new Dictionary<string, object?>(StringComparer.Ordinal)
+            {
+                [StatusKey] = $"ExtensionObject of data type '{typeId}' has no body or no readable DataTypeDefinition.",
+                [TypeIdKey] = typeId,
             };
         }
 
@@ -240,7 +250,7 @@ namespace FenleVo
         }
 
         /// <summary>
-        /// Returns the cached definition when present; otherwise reads attribute 27 of the node,
+        /// Returns the cached definition when present; otherwise reads attribute 23 of the node,
         /// parses it and caches it. Every failure path returns null, which ReadScalar treats as
         /// "not a known structure".
         /// </summary>
@@ -292,7 +302,40 @@ namespace FenleVo
 
         private StructDefinition ParseDefinitionFromVariant(Variant v, string nodeId)
         {
-            return null;
+            // The value is a StructureDefinition extension object: DefaultEncodingId, BaseDataType,
+            // StructureType, then the fields, each Name, Description, DataType, ValueRank,
+            // ArrayDimensions, MaxStringLength and IsOptional.
+            if (DLL.GarlavexUa_Variant_GetExtensionObject(v.Handle, out _, out IntPtr bodyPtr, out int len) == 0 || len <= 0)
+                return null;
+            var body = new byte[len];
+            Marshal.Copy(bodyPtr, body, 0, len);
+            using var br = new System.IO.BinaryReader(new System.IO.MemoryStream(body, writable: false));
+            var def = new StructDefinition
+            {
+                DataTypeId = nodeId,
+                DefaultEncodingId = (string)ReadUaNodeId(br),
+                BaseDataType = (string)ReadUaNodeId(br),
+                Kind = (StructureKind)br.ReadInt32(),
+            };
+            int count = br.ReadInt32();
+            EnsureAvailable(br, count);
+            for (int i = 0; i < count; i++)
+            {
+                var f = new StructField { Name = ReadUaString(br), Description = ReadUaLocalizedText(br).Text };
+                f.DataType = (string)ReadUaNodeId(br);
+                f.ValueRank = br.ReadInt32();
+                int dims = br.ReadInt32();
+                if (dims >= 0)
+                {
+                    EnsureAvailable(br, dims);
+                    f.ArrayDimensions = new uint[dims];
+                    for (int d = 0; d < dims; d++) f.ArrayDimensions[d] = br.ReadUInt32();
+                }
+                f.MaxStringLength = br.ReadUInt32();
+                f.IsOptional = br.ReadByte() != 0;
+                def.Fields.Add(f);
+            }
+            return def;
         }
 
         // ---------- 二进制体解码 ----------
