@@ -757,6 +757,7 @@ namespace FenleVo
 
             // 把真实监控项句柄写回，sub.Dispose 才能正确注销。
             sub.SetMonitoredItemHandle(miHandle);
+            sub.SetEventSpec(target);
             return sub;
         }
 

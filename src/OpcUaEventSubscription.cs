@@ -20,7 +20,7 @@ namespace FenleVo
     /// 与其下挂的 Event MonitoredItem, 暴露 EventArrived 事件。
     /// <para>持有容器 subscription 防止被 GC; 事件触发时调用回调并向
     /// 上派发到 <see cref="GarlavexOpcUa.Events"/>。
-    /// 当连接重连后容器 sub 被原生层 recreate, 本类的 MonitoredItem handle 失效 —
+    /// 当连接重连后容器 sub 被 Transfer 或重建, 本类的 MonitoredItem 需重新注册 —
     /// 通过 Session.Events.Reconnected 事件自动触发 RecreateAsync 恢复。</para>
     /// </summary>
     public sealed class OpcUaEventSubscription : IDisposable
@@ -256,8 +256,8 @@ namespace FenleVo
             catch { }
         }
 
-        /// <summary>连接恢复后 GarlavexOpcUa 会重建容器 sub, 本 MonitoredItem handle
-        /// 自动失效。此方法在容器 _sub handle 更新后重新注册 Event MonitoredItem。</summary>
+        /// <summary>连接恢复后容器 sub 经 Transfer 恢复(旧 MI 仍在)或被重建(旧 MI 失效)。
+        /// 此方法删除旧 MI 后重新注册 Event MonitoredItem。</summary>
         internal async System.Threading.Tasks.Task<StatusCode> RecreateAsync()
         {
             // 使用 Task.Run 避免阻塞当前线程
@@ -276,6 +276,7 @@ namespace FenleVo
                     }
                     uint oldMi = _monitoredItemHandle;
                     _monitoredItemHandle = 0;
+                    if (oldMi != 0) { try { DLL.GarlavexUa_MonitoredItem_Delete(_container.Handle, oldMi); } catch { } }
 
                     if (_keepAlive == null)
                         return StatusCode.Bad;

@@ -1,0 +1,62 @@
+namespace FenleVo.Tests;
+
+/// <summary>Tests that restart the shared simulated server run alone.</summary>
+[CollectionDefinition("Server restarts", DisableParallelization = true)]
+public sealed class ServerRestarts { }
+
+[Collection("Server restarts")]
+public sealed class ReconnectTests
+{
+    [Fact]
+    public void KeepAlive_ReportsServerTime_AndACommunicationErrorWhileTheServerIsDown()
+    {
+        using var ua = StandIn.Connect();
+        int alive = 0;
+        var errors = new List<CommunicationErrorEventArgs>();
+        ua.Events.KeepAlive += (_, e) => { if (e.ServerStatus == StatusCode.Good && e.ServerTimeUtc > DateTime.UtcNow.AddMinutes(-1)) Interlocked.Increment(ref alive); };
+        ua.Events.CommunicationError += (_, e) => { lock (errors) errors.Add(e); };
+        ua.KeepAliveIntervalMs = 200;
+        Assert.True(StandIn.WaitFor(() => alive >= 2));
+
+        Sim.StateChange(ua, restart: true, downMs: 2000);    // the keep-alive read fails before the watch notices
+        Assert.True(StandIn.WaitFor(() => { lock (errors) return errors.Count > 0; }));
+        lock (errors) Assert.Equal("keepalive", errors[0].Category);
+        lock (errors) Assert.NotEqual(StatusCode.Good, errors[0].StatusCode);
+
+        Assert.True(StandIn.WaitFor(() => { try { ua.Connect(); return true; } catch (OpcUaException) { return false; } }, 15000));
+        int before = alive;
+        Assert.True(StandIn.WaitFor(() => alive > before));
+    }
+
+    [Fact]
+    public void Restart_SessionComesBack_DataAndEventsArriveOnceEach()
+    {
+        using var ua = StandIn.Connect();
+        ua.KeepAliveIntervalMs = 0;
+        using var sub = ua.CreateSubscription(100);
+        var seen = new Seen(sub);
+        string n = Sim.Item(8);
+        sub.Add(n);
+        using var events = ua.SubscribeEvents();
+        var messages = new List<string>();
+        events.EventArrived += (_, e) => { lock (messages) messages.Add(e.Message); };
+        int reconnecting = 0, reconnected = 0, restored = 0;
+        ua.Events.Reconnecting += (_, _) => Interlocked.Increment(ref reconnecting);
+        ua.Events.Reconnected += (_, _) => Interlocked.Increment(ref reconnected);
+        ua.Events.SubscriptionRestored += (_, _) => Interlocked.Increment(ref restored);
+
+        Sim.StateChange(ua, restart: true, downMs: 1500);
+        Assert.True(StandIn.WaitFor(() => restored == 3, 20000));   // data, event container, event item
+        Assert.Equal((1, 1, SessionState.Connected), (reconnecting, reconnected, ua.State));
+
+        int v = Sim.Base();
+        Sim.Write(ua, n, v);
+        Sim.StateChange(ua);
+        Assert.True(seen.Wait(n, v));
+        Assert.True(StandIn.WaitFor(() => { lock (messages) return messages.Contains(Sim.ServerEvent); }));
+        Sim.Write(ua, n, v + 1);                          // delivered after anything queued before it
+        Assert.True(seen.Wait(n, v + 1));
+        Assert.Equal(1, seen.Count(n, v));
+        lock (messages) Assert.Single(messages, Sim.ServerEvent);
+    }
+}
