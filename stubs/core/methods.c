@@ -6,6 +6,7 @@
  */
 #include <fcntl.h>
 #include <math.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
@@ -323,10 +324,9 @@ static ev_t *refresh_record(node_t *source, uint16_t severity, const char *messa
     e->pub.source_name = xstrdup(source ? source->bname : "");
     e->pub.time = now_filetime();
     e->pub.event_type = xstrdup(type);
-    uint32_t c = ++counter;
-    memcpy(e->event_id, &c, 4);
-    memcpy(e->event_id + 4, &e->pub.time, 8);
-    memcpy(e->event_id + 12, "FnRf", 4);
+    char id[17];                /* no zero byte: the C# side reads event ids as text */
+    snprintf(id, sizeof id, "Rf%06X%08X", ++counter & 0xFFFFFFu, (uint32_t)(e->pub.time / 10000));
+    memcpy(e->event_id, id, sizeof e->event_id);
     return e;
 }
 
