@@ -82,6 +82,7 @@ static int method_applies(const node_t *object, const node_t *method)
 HANDLER(m_add)
 {
     UNUSED;
+    if (!method_applies(object, method)) return SC_BAD_METHOD_INVALID;
     UaVariant *sum = GarlavexUa_Variant_New();
     var_set_double(sum, T_DOUBLE, in[0]->v.d + in[1]->v.d);
     put_out(out, n_out, sum);
@@ -176,8 +177,6 @@ static void evaluate(const alarm_cfg_t *a)
         if (!strcmp(shelved_state(a), "OneShotShelved")) set_shelving(a, "Unshelved", 0, 0);
     }
 }
-
-void alarm_on_value(node_t *n);
 
 static alarm_cfg_t *alarm_of_condition(const node_t *object)
 {

@@ -43,6 +43,7 @@ public sealed class MethodTests
         Assert.Equal(StatusCode.BadTypeMismatch, ua.CallSafe(Demo, Add, a, s).status);
         Assert.Equal(StatusCode.BadTypeMismatch, ua.CallSafe(Demo, Add, i, a).status);
         Assert.Equal(BadMethodInvalid, ua.CallSafe(Demo, "ns=2;s=Demo.Temperature", a, a).status);
+        Assert.Equal(BadMethodInvalid, ua.CallSafe("ns=2;s=Demo.File", Add, a, a).status);
         Assert.Equal(StatusCode.BadNodeIdUnknown, ua.CallSafe("ns=2;s=Nope", Add, a, a).status);
         Assert.Equal(StatusCode.BadNodeIdInvalid, ua.CallSafe("not a node", Add, a, a).status);
 
