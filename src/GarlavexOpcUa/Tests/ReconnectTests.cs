@@ -35,8 +35,13 @@ public sealed class ReconnectTests
         ua.KeepAliveIntervalMs = 0;
         using var sub = ua.CreateSubscription(100);
         var seen = new Seen(sub);
-        string n = Sim.Item(8);
+        string n = Sim.Item(8), m = Sim.Item(9);
         sub.Add(n);
+        using var brief = ua.CreateSubscription(100);    // lives 300 ms without a session: rebuilt, not transferred
+        brief.Modify(100, lifetimeCount: 3, maxKeepAliveCount: 1);
+        var seenBrief = new Seen(brief);
+        brief.Add(m);
+        uint briefId = brief.SubscriptionId;
         using var events = ua.SubscribeEvents();
         var messages = new List<string>();
         events.EventArrived += (_, e) => { lock (messages) messages.Add(e.Message); };
@@ -46,17 +51,20 @@ public sealed class ReconnectTests
         ua.Events.SubscriptionRestored += (_, _) => Interlocked.Increment(ref restored);
 
         Sim.StateChange(ua, restart: true, downMs: 1500);
-        Assert.True(StandIn.WaitFor(() => restored == 3, 20000));   // data, event container, event item
+        Assert.True(StandIn.WaitFor(() => restored == 4, 20000));   // two data, event container, event item
         Assert.Equal((1, 1, SessionState.Connected), (reconnecting, reconnected, ua.State));
+        Assert.NotEqual(briefId, brief.SubscriptionId);
 
         int v = Sim.Base();
         Sim.Write(ua, n, v);
+        Sim.Write(ua, m, v);
         Sim.StateChange(ua);
-        Assert.True(seen.Wait(n, v));
+        Assert.True(seen.Wait(n, v) && seenBrief.Wait(m, v));
         Assert.True(StandIn.WaitFor(() => { lock (messages) return messages.Contains(Sim.ServerEvent); }));
         Sim.Write(ua, n, v + 1);                          // delivered after anything queued before it
-        Assert.True(seen.Wait(n, v + 1));
-        Assert.Equal(1, seen.Count(n, v));
+        Sim.Write(ua, m, v + 1);
+        Assert.True(seen.Wait(n, v + 1) && seenBrief.Wait(m, v + 1));
+        Assert.Equal((1, 1), (seen.Count(n, v), seenBrief.Count(m, v)));
         lock (messages) Assert.Single(messages, Sim.ServerEvent);
     }
 }
