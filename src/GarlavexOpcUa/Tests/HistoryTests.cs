@@ -138,10 +138,10 @@ public sealed class HistoryTests
         var to = Later;
 
         var mine = ua.ReadHistoryEvents("i=2253", from, to).Where(e => e.Message == "Server state changed to 0").ToList();
-        Assert.Equal(2, mine.Count);
+        Assert.True(mine.Count >= 2);                                      // ours, and any other test's in the window
         Assert.All(mine, e => Assert.Equal(("Server", (ushort)200, "i=11446"), (e.SourceName, e.Severity, e.EventType)));
         Assert.All(mine, e => Assert.InRange(e.Time!.Value, from, to));
-        Assert.True(mine[0].Time <= mine[1].Time);
+        Assert.Equal(mine.OrderBy(e => e.Time), mine);                     // oldest first
 
         Assert.DoesNotContain(ua.ReadHistoryEvents("ns=2;s=Demo", from, to), e => e.SourceName == "Server");
         Assert.Single(ua.ReadHistoryEvents("i=2253", from, to, maxEvents: 1));
