@@ -56,11 +56,14 @@ public sealed class SubscriptionTests
 
         uint miA = sub.Add(a);
         sub.Add(b, AttributeId.DisplayName);
+        var times = new List<string>();
+        sub.DataChanged += (_, e) => { if (e.NodeId == "i=2258") lock (times) times.Add(e.ValueString); };
+        sub.Add("i=2258");
         var many = sub.AddMany(new[] { c, "ns=2;s=Nope", "not a node id" });
         Assert.Equal(StatusCode.BadNodeIdUnknown, Assert.Throws<OpcUaException>(() => sub.Add("ns=2;s=Nope")).StatusCode);
         Assert.Equal(new[] { StatusCode.Good, StatusCode.BadNodeIdUnknown, StatusCode.BadNodeIdInvalid }, many.Select(m => m.Status));
         Assert.Equal(0u, many[1].MonitoredItemHandle);
-        Assert.Equal(new[] { a, b, c }, sub.MonitoredNodeIds.Order());
+        Assert.Equal(new[] { "i=2258", a, b, c }, sub.MonitoredNodeIds.Order());
 
         Assert.Equal(StatusCode.Good, ua.Publish());
         Assert.True(seen.Has(a, v));                     // the initial values
@@ -69,11 +72,12 @@ public sealed class SubscriptionTests
         Sim.Write(ua, a, v + 1);                         // the same value again is no change
         ua.Publish();
         Assert.Equal(1, seen.Count(a, v + 1));
+        lock (times) Assert.Equal(2, times.Distinct().Count());   // CurrentTime is sampled each cycle
         lock (any) Assert.Contains(any, e => e.NodeId == a && e.Message == (v + 1).ToString());
 
         sub.Remove(miA);
         Assert.Equal(1, sub.RemoveByNodeId(c));
-        Assert.Equal(new[] { b }, sub.MonitoredNodeIds);
+        Assert.Equal(new[] { "i=2258", b }, sub.MonitoredNodeIds.Order());
         Sim.Write(ua, a, v + 2);
         Sim.Write(ua, c, v + 2);
         ua.Publish();
@@ -99,7 +103,7 @@ public sealed class SubscriptionTests
         int v = Sim.Base();
         Sim.Write(ua, n, v);
         var seen = new Seen(sub);
-        sub.Add(n);
+        uint mi = sub.Add(n);
         ua.Publish();                                    // message 1: the initial value
         sub.PublishingEnabled = StatusCode.Bad;
         Sim.Write(ua, n, v + 1);
@@ -114,6 +118,15 @@ public sealed class SubscriptionTests
         Assert.Equal(StatusCode.Good, sub.Republish(1));
         Assert.Equal(2, seen.Count(n, v));
         Assert.Equal(Sim.BadMessageNotAvailable, sub.Republish(3));
+
+        sub.Modify(50, maxNotificationsPerPublish: 1);
+        sub.ModifyItem(mi, -1, 2);
+        Sim.Write(ua, n, v + 2);
+        Sim.Write(ua, n, v + 3);
+        ua.Publish();
+        Assert.True(seen.Has(n, v + 2) && !seen.Has(n, v + 3));
+        ua.Publish();
+        Assert.True(seen.Has(n, v + 3));
     }
 
     [Fact]
@@ -143,6 +156,10 @@ public sealed class SubscriptionTests
         foreach (int d in new[] { 30, 40 }) Sim.Write(ua, n, v + d);
         ua.Publish();
         Assert.True(!seen.Has(n, v + 30) && seen.Has(n, v + 40));
+        sub.ModifyItem(mi, 100, 2, discardOldest: false);
+        foreach (int d in new[] { 47, 54, 61 }) Sim.Write(ua, n, v + d);     // the newest is replaced
+        ua.Publish();
+        Assert.Equal(new[] { true, false, true }, new[] { 47, 54, 61 }.Select(d => seen.Has(n, v + d)));
 
         Assert.Equal(StatusCode.Good, sub.SetMode(mi, MonitoringMode.Disabled));
         Sim.Write(ua, n, v + 50);
@@ -202,7 +219,9 @@ public sealed class SubscriptionTests
             b.TransferSubscriptions(new[] { sub.SubscriptionId, 0x0FFFFFF0u }));
         Assert.True(StandIn.WaitFor(() => seen.Count(n, v) == 2));    // the initial value is sent again
         Assert.Equal(Sim.BadNoSubscription, a.Publish());
-        a.Disconnect();                                  // a's end no longer takes the subscription along
+        using var stays = a.CreateSubscription(100);
+        a.Disconnect();                                  // ends a's subscriptions, not the transferred one
+        Assert.Equal(StatusCode.BadSubscriptionIdInvalid, stays.Republish(1));
         Sim.Write(b, n, v + 1);
         Assert.True(seen.Wait(n, v + 1));
     }
