@@ -632,11 +632,10 @@ ev_t *ev_emit(node_t *source, uint16_t severity, const char *message, const char
     e->pub.source_name = xstrdup(source ? source->bname : "");
     e->pub.time = now_filetime();
     e->pub.event_type = xstrdup(event_type ? event_type : "i=2041");
-    uint32_t c = ++counter;
-    int64_t t = e->pub.time;
-    memcpy(e->event_id, &c, 4);
-    memcpy(e->event_id + 4, &t, 8);
-    memcpy(e->event_id + 12, "FnVo", 4);
+    /* hex digits: an id without zero bytes survives the C# side's string round trip */
+    char hex[17];
+    snprintf(hex, sizeof hex, "%08X%08X", ++counter, (uint32_t)(e->pub.time / 10000));
+    memcpy(e->event_id, hex, 16);
     g_events = realloc(g_events, sizeof(ev_t *) * (size_t)(g_n_events + 1));
     g_events[g_n_events++] = e;
     subs_event(e);
