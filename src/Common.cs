@@ -317,23 +317,23 @@ namespace FenleVo
         /// Starts at Info. The getter returns this cached value rather than querying the native
         /// side.
         /// </summary>
-        private static LogLevel _minLevel = LogLevel.Info;
+        private static OpcUaEventSeverity _minLevel = OpcUaEventSeverity.Info;
 
         /// <summary>SDK 内部日志级别(低于该级别不输出)</summary>
-        public static LogLevel MinimumLevel
+        public static OpcUaEventSeverity MinimumLevel
         {
             get => _minLevel;
             set
             {
                 _minLevel = value;
-                // The level crosses to the native side as its integer enum value, so LogLevel
+                // The level crosses to the native side as its integer enum value, so OpcUaEventSeverity
                 // numbering has to line up with what DLL.GarlavexUa_SetLogLevel receives.
                 DLL.GarlavexUa_SetLogLevel((int)value);
             }
         }
 
         /// <summary>收到日志时触发(level, category, message)</summary>
-        public static event Action<LogLevel, string, string>? OnMessage
+        public static event Action<OpcUaEventSeverity, string, string>? OnMessage
         {
             add
             {
@@ -344,11 +344,11 @@ namespace FenleVo
                 {
                     _trampoline = (lvl, cat, msg, _) =>
                     {
-                        // The native level is cast straight to LogLevel, a null category becomes
+                        // The native level is cast straight to OpcUaEventSeverity, a null category becomes
                         // "-" and a null message becomes "". The fourth user-data argument is
                         // ignored, and any exception from a managed handler is swallowed so none
                         // escapes back into the native callback.
-                        try { _event?.Invoke((LogLevel)lvl, cat ?? "-", msg ?? ""); } catch { }
+                        try { _event?.Invoke((OpcUaEventSeverity)lvl, cat ?? "-", msg ?? ""); } catch { }
                     };
                     // The same delegate instance that is stored in _trampoline is handed to native
                     // code, with no user data.
@@ -367,6 +367,6 @@ namespace FenleVo
         /// reclaim it while native code still holds a pointer to it.
         /// </summary>
         private static DLL.LogCallback? _trampoline;
-        private static event Action<LogLevel, string, string>? _event;
+        private static event Action<OpcUaEventSeverity, string, string>? _event;
     }
 }

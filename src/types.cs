@@ -163,15 +163,6 @@ namespace FenleVo
     Unknown            = 7, 
   }
 
-  public enum LogLevel {
-    Trace = 0, 
-    Debug = 1, 
-    Info  = 2, 
-    Warn  = 3, 
-    Error = 4, 
-    Fatal = 5, 
-  }
-
   public enum OpcUaEventCategory {
     Unknown             = 0,
     Connected           = 1, 

@@ -98,7 +98,7 @@ enum { R_REFERENCES = 31, R_NONHIERARCHICAL = 32, R_HIERARCHICAL = 33, R_HASCHIL
        R_HASSUBTYPE = 45, R_HASPROPERTY = 46, R_HASCOMPONENT = 47, R_HASNOTIFIER = 48 };
 /* session states as src/types.cs SessionState numbers them */
 enum { SS_DISCONNECTED, SS_CONNECTING, SS_CONNECTED, SS_RECONNECTING, SS_CLOSING, SS_FAILED };
-/* log levels as src/types.cs LogLevel numbers them */
+/* log levels as src/types.cs OpcUaEventSeverity numbers them (Logging uses it) */
 enum { LOG_TRACE, LOG_DEBUG, LOG_INFO, LOG_WARN, LOG_ERROR, LOG_FATAL };
 
 /* ---- values ---- */

@@ -24,23 +24,23 @@ public sealed class EventsAndInfoTests
     [Fact]
     public void Logging_DeliversCoreMessagesAtOrAboveTheMinimumLevel()
     {
-        var messages = new List<(LogLevel level, string category, string message)>();
-        void OnMessage(LogLevel l, string c, string m) { lock (messages) messages.Add((l, c, m)); }
+        var messages = new List<(OpcUaEventSeverity level, string category, string message)>();
+        void OnMessage(OpcUaEventSeverity l, string c, string m) { lock (messages) messages.Add((l, c, m)); }
         Logging.OnMessage += OnMessage;
         try
         {
-            Logging.MinimumLevel = LogLevel.Info;
+            Logging.MinimumLevel = OpcUaEventSeverity.Info;
             using (var ua = StandIn.Connect()) { }
-            lock (messages) Assert.Contains(messages, m => m.level == LogLevel.Info && m.category == "session" && m.message.Contains("connected"));
+            lock (messages) Assert.Contains(messages, m => m.level == OpcUaEventSeverity.Info && m.category == "session" && m.message.Contains("connected"));
 
-            Logging.MinimumLevel = LogLevel.Error;
+            Logging.MinimumLevel = OpcUaEventSeverity.Error;
             lock (messages) messages.Clear();
             using (var ua = StandIn.Connect()) ua.ReadSafe("ns=2;s=Nope");
-            lock (messages) Assert.DoesNotContain(messages, m => m.level < LogLevel.Error);
+            lock (messages) Assert.DoesNotContain(messages, m => m.level < OpcUaEventSeverity.Error);
         }
         finally
         {
-            Logging.MinimumLevel = LogLevel.Info;
+            Logging.MinimumLevel = OpcUaEventSeverity.Info;
             Logging.OnMessage -= OnMessage;
         }
     }
