@@ -212,7 +212,7 @@ static void push(sub_t *sb, item_t *it, UaDataValue *dv, const ev_t *ev)
 /* the data change filter: 1 when the new sample is a change worth queuing */
 static int passes(const item_t *it, const UaDataValue *dv)
 {
-    if (!it->has_last || dv->status != (it->last.status & ~OVERFLOW_BITS)) return 1;
+    if (!it->has_last || dv->status != it->last.status) return 1;
     if (it->trigger == 0) return 0;
     if (it->trigger == 2 && dv->source_ts != it->last.source_ts) return 1;
     double a, b;
