@@ -115,7 +115,7 @@ public sealed class OpcUaSubscription : IDisposable
             _miCache[mi] = spec with { Mode = mode, QueueSize = queueSize, DiscardOldest = discardOldest, FilterDef = filter };
         if (mode != MonitoringMode.Reporting) { try { SetMode(mi, mode); } catch (Exception) { } }
         if (queueSize != 1 || !discardOldest) { try { ModifyItem(mi, samplingIntervalMs, queueSize, discardOldest); } catch (Exception) { } }
-        // DataChangeFilter 经反射找到 DLL 的 GarlavexUa_MonitoredItem_SetDataChangeFilter 应用；失败时仅缓存
+        // DataChangeFilter 经反射找到 DLL 的 GarlavexUa_MonitoredItem_SetDataChangeFilter 应用；缓存供重建时还原
         if (filter is not null && !TryApplyDataChangeFilterReflect(mi, filter, out var fNote))
         {
             try { Session?.Events?.RaiseServerEvent(this, OpcUaEventCategory.Diagnostic,
@@ -516,6 +516,8 @@ public sealed class OpcUaSubscription : IDisposable
                             {
                                 try { ModifyItem(newMi, spec.SamplingIntervalMs, spec.QueueSize, spec.DiscardOldest); } catch { }
                             }
+                            if (spec.FilterDef is DataChangeFilter filter)
+                                TryApplyDataChangeFilterReflect(newMi, filter, out _);
                             recovered++;
                         }
                         else failed++;

@@ -122,7 +122,11 @@ static const struct { uint32_t code; const char *name; } s_names[] = {
     { 0x80D00000u, "BadConditionBranchAlreadyConfirmed" }, { 0x80D10000u, "BadConditionAlreadyShelved" },
     { 0x80D20000u, "BadConditionNotShelved" }, { 0x80D30000u, "BadShelvingTimeOutOfRange" },
     { 0x80D50000u, "BadAggregateNotSupported" }, { 0x80D70000u, "BadBoundNotFound" },
-    { 0x80E50000u, "BadTooManyArguments" }, { 0x00A20000u, "GoodEntryInserted" }, { 0x00A30000u, "GoodEntryReplaced" },
+    { 0x80E50000u, "BadTooManyArguments" }, { 0x80230000u, "BadInvalidTimestamp" },
+    { 0x80410000u, "BadMonitoringModeInvalid" }, { 0x80430000u, "BadMonitoredItemFilterInvalid" },
+    { 0x80440000u, "BadMonitoredItemFilterUnsupported" }, { 0x80710000u, "BadHistoryOperationInvalid" },
+    { 0x808E0000u, "BadDeadbandFilterInvalid" }, { 0x80BD0000u, "BadInvalidTimestampArgument" },
+    { 0x40A40000u, "UncertainDataSubNormal" }, { 0x00A20000u, "GoodEntryInserted" }, { 0x00A30000u, "GoodEntryReplaced" },
     { 0x00A50000u, "GoodNoData" }, { 0x00A60000u, "GoodMoreData" },
     { 0x8F000003u, "GarlavexInvalidHandle" }, { 0x8F000004u, "GarlavexInvalidArgument" },
     { 0x8F000005u, "GarlavexOutOfMemory" }, { 0x8F000006u, "GarlavexNotImplemented" },
@@ -194,6 +198,7 @@ static void *server_thread(void *arg)
             while (s_n_live) {
                 uint32_t sid = s_live[--s_n_live];
                 subs_session_dropped(sid);
+                for (session_t *s = s_sessions; s; s = s->next) if (s->sid == sid) s->lost = 1;
                 dropped++;
             }
         } else if (g_srv.drop_at) {
@@ -415,23 +420,29 @@ static void *watch_thread(void *arg)
     int missed = 0;
     uint32_t interval = s->cfg.keepalive_interval_ms ? s->cfg.keepalive_interval_ms : 1000;
     LOCK();
-    while (!watch_wait(s, interval)) {
-        if (s->state != SS_CONNECTED || sid_alive(s->sid)) { missed = 0; continue; }
-        if (++missed < 2) continue;
+    while (!watch_wait(s, s->state == SS_RECONNECTING ? 0 : interval)) {
+        int resume = s->state == SS_RECONNECTING;   /* Connect handed a lost session over */
+        if (!resume && (s->state != SS_CONNECTED || sid_alive(s->sid))) { missed = 0; continue; }
+        if (!resume && ++missed < 2) continue;
         missed = 0;
         s->sid = 0;
         UNLOCK();
-        log_msg(LOG_WARN, "session", "session %u lost its server session", s->handle);
-        if (!s->cfg.auto_reconnect) { notify(s, SS_FAILED, SC_BAD_SESSION_ID_INVALID); LOCK(); break; }
-        notify(s, SS_RECONNECTING, SC_BAD_SESSION_ID_INVALID);
+        if (!resume) {
+            log_msg(LOG_WARN, "session", "session %u lost its server session", s->handle);
+            if (!s->cfg.auto_reconnect) { notify(s, SS_FAILED, SC_BAD_SESSION_ID_INVALID); LOCK(); break; }
+            notify(s, SS_RECONNECTING, SC_BAD_SESSION_ID_INVALID);
+        }
         uint32_t st = SC_BAD_CONNECTION_REJECTED, tries = 0;
+        int by_connect = 0;
         LOCK();
         while (!watch_wait(s, s->cfg.reconnect_delay_ms ? s->cfg.reconnect_delay_ms : 1000)) {
+            if (s->state == SS_CONNECTED && sid_alive(s->sid)) { by_connect = 1; break; }
             st = server_accept(s);
-            if (st == SC_GOOD) break;
+            if (st == SC_GOOD) { s->lost = 0; break; }
             if (s->cfg.reconnect_max_retries && ++tries >= s->cfg.reconnect_max_retries) break;
         }
         if (s->watch_stop) break;
+        if (by_connect) continue;
         UNLOCK();
         log_msg(st == SC_GOOD ? LOG_INFO : LOG_ERROR, "session", "session %u reconnect: %s", s->handle, GarlavexUa_StatusName(st));
         notify(s, st == SC_GOOD ? SS_CONNECTED : SS_FAILED, st);
@@ -453,15 +464,19 @@ uint32_t GarlavexUa_Session_Connect(uint32_t h)
     notify(s, SS_CONNECTING, SC_GOOD);
     LOCK();
     uint32_t st = server_accept(s);
-    if (st == SC_GOOD && !s->watch_on) {
+    /* a lost session that finds the server still restarting goes back to auto reconnect */
+    int resume = st == SC_BAD_CONNECTION_REJECTED && !g_srv.accepting && s->lost && s->cfg.auto_reconnect;
+    if (st == SC_GOOD) s->lost = 0;
+    if (resume) s->state = SS_RECONNECTING;
+    if ((st == SC_GOOD || resume) && !s->watch_on) {
         s->watch_on = 1;
         s->watch_stop = 0;
         pthread_create(&s->watch, NULL, watch_thread, s);
     }
     UNLOCK();
     if (st == SC_GOOD) log_msg(LOG_INFO, "session", "session %u connected to %s", h, s->url);
-    else log_msg(LOG_WARN, "session", "session %u connect to %s failed: %s", h, s->url, GarlavexUa_StatusName(st));
-    notify(s, st == SC_GOOD ? SS_CONNECTED : SS_FAILED, st);
+    else log_msg(LOG_WARN, "session", "session %u connect to %s failed: %s%s", h, s->url, GarlavexUa_StatusName(st), resume ? ", reconnecting" : "");
+    notify(s, st == SC_GOOD ? SS_CONNECTED : resume ? SS_RECONNECTING : SS_FAILED, st);
     return st;
 }
 
@@ -472,6 +487,7 @@ static void disconnect(session_t *s)
     if (s->sid && sid_alive(s->sid)) {
         subs_session_ended(s->sid);
         sid_remove(s->sid);
+        s->lost = 0;
     }
     s->sid = 0;
     s->state = SS_DISCONNECTED;

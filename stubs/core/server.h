@@ -245,6 +245,7 @@ typedef struct session {
     int mode, token_type;
     SessionConfig cfg;
     int state;                  /* client-side SessionState */
+    int lost;                   /* the server dropped its session; a Connect resumes reconnecting */
     uint32_t sid;               /* server session id, 0 = none */
     OnSessionStateChange cb; void *cb_ctx;
     pthread_t watch; int watch_on, watch_stop;

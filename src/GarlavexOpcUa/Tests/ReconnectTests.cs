@@ -23,16 +23,15 @@ public sealed class ReconnectTests
         lock (errors) Assert.Equal("keepalive", errors[0].Category);
         lock (errors) Assert.NotEqual(StatusCode.Good, errors[0].StatusCode);
 
-        Assert.True(StandIn.WaitFor(() => { try { ua.Connect(); return true; } catch (OpcUaException) { return false; } }, 15000));
         int before = alive;
-        Assert.True(StandIn.WaitFor(() => alive > before));
+        Assert.True(StandIn.WaitFor(() => alive > before, 15000));   // the session comes back on its own
     }
 
     [Fact]
     public void Restart_SessionComesBack_DataAndEventsArriveOnceEach()
     {
         using var ua = StandIn.Connect();
-        ua.KeepAliveIntervalMs = 0;
+        ua.KeepAliveIntervalMs = 200;                    // keep-alive reads also hit the down time
         using var sub = ua.CreateSubscription(100);
         var seen = new Seen(sub);
         string n = Sim.Item(8), m = Sim.Item(9);
@@ -40,7 +39,8 @@ public sealed class ReconnectTests
         using var brief = ua.CreateSubscription(100);    // lives 300 ms without a session: rebuilt, not transferred
         brief.Modify(100, lifetimeCount: 3, maxKeepAliveCount: 1);
         var seenBrief = new Seen(brief);
-        brief.Add(m);
+        brief.Add(m, AttributeId.Value, -1, MonitoringMode.Reporting, 2, true,
+            new DataChangeFilter { DeadbandType = DeadbandType.Absolute, DeadbandValue = 5 });
         uint briefId = brief.SubscriptionId;
         using var events = ua.SubscribeEvents();
         var messages = new List<string>();
@@ -62,9 +62,10 @@ public sealed class ReconnectTests
         Assert.True(seen.Wait(n, v) && seenBrief.Wait(m, v));
         Assert.True(StandIn.WaitFor(() => { lock (messages) return messages.Contains(Sim.ServerEvent); }));
         Sim.Write(ua, n, v + 1);                          // delivered after anything queued before it
-        Sim.Write(ua, m, v + 1);
-        Assert.True(seen.Wait(n, v + 1) && seenBrief.Wait(m, v + 1));
-        Assert.Equal((1, 1), (seen.Count(n, v), seenBrief.Count(m, v)));
+        Sim.Write(ua, m, v + 1);                          // held back: the rebuilt item keeps its deadband
+        Sim.Write(ua, m, v + 10);
+        Assert.True(seen.Wait(n, v + 1) && seenBrief.Wait(m, v + 10));
+        Assert.Equal((1, 1, 0), (seen.Count(n, v), seenBrief.Count(m, v), seenBrief.Count(m, v + 1)));
         lock (messages) Assert.Single(messages, Sim.ServerEvent);
     }
 }
