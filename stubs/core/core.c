@@ -460,14 +460,15 @@ uint32_t GarlavexUa_Session_Connect(uint32_t h)
     session_t *s = sess_get(h);
     if (!s) { UNLOCK(); return SC_INVALID_HANDLE; }
     if (sess_check(s) == SC_GOOD) { UNLOCK(); return SC_GOOD; }
+    /* a session whose server session was lost reconnects: Reconnecting, then Connected, or the
+       watch thread keeps trying while the server restarts */
+    int lost = s->lost && s->cfg.auto_reconnect;
     UNLOCK();
-    notify(s, SS_CONNECTING, SC_GOOD);
+    notify(s, lost ? SS_RECONNECTING : SS_CONNECTING, SC_GOOD);
     LOCK();
     uint32_t st = server_accept(s);
-    /* a lost session that finds the server still restarting goes back to auto reconnect */
-    int resume = st == SC_BAD_CONNECTION_REJECTED && !g_srv.accepting && s->lost && s->cfg.auto_reconnect;
+    int resume = lost && st == SC_BAD_CONNECTION_REJECTED && !g_srv.accepting;
     if (st == SC_GOOD) s->lost = 0;
-    if (resume) s->state = SS_RECONNECTING;
     if ((st == SC_GOOD || resume) && !s->watch_on) {
         s->watch_on = 1;
         s->watch_stop = 0;
@@ -476,7 +477,7 @@ uint32_t GarlavexUa_Session_Connect(uint32_t h)
     UNLOCK();
     if (st == SC_GOOD) log_msg(LOG_INFO, "session", "session %u connected to %s", h, s->url);
     else log_msg(LOG_WARN, "session", "session %u connect to %s failed: %s%s", h, s->url, GarlavexUa_StatusName(st), resume ? ", reconnecting" : "");
-    notify(s, st == SC_GOOD ? SS_CONNECTED : resume ? SS_RECONNECTING : SS_FAILED, st);
+    if (!resume) notify(s, st == SC_GOOD ? SS_CONNECTED : SS_FAILED, st);
     return st;
 }
 

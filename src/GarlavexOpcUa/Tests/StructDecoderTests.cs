@@ -39,7 +39,7 @@ public sealed class StructDecoderTests
         BitConverter.GetBytes(7).CopyTo(body, 12);
 
         Assert.Equal(new Dictionary<string, object?> { ["Temperature"] = -4.5, ["Count"] = 7 }, decoder.DecodeBody(body, "ns=2;i=3001"));
-        Assert.Equal(StructDecoder.StatusKey, Assert.Single(decoder.DecodeBody(body[..10], "ns=2;i=3001")!.Keys.Where(k => k.StartsWith('_'))));
+        Assert.Equal(StructDecoder.StatusKey, Assert.Single(decoder.DecodeBody(body[..10], "ns=2;i=3001")!.Keys, k => k.StartsWith('_')));
         Assert.Null(decoder.DecodeBody(body, "ns=2;s=Demo.Text"));
     }
 }
