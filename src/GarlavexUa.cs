@@ -201,14 +201,7 @@ namespace FenleVo
             // The body goes to DecodeBody with its data type id. When that yields nothing, the result
             // is a dictionary whose only entries are the status and type-id keys, so the caller gets a
             // non-null result that carries the explanation.
-            string typeId = null;
-            byte[] body = null;
-            if (DLL.GarlavexUa_Variant_GetExtensionObject(v.Handle, out IntPtr typePtr, out IntPtr bodyPtr, out int len) != 0)
-            {
-                typeId = Marshal.PtrToStringUTF8(typePtr);
-                body = new byte[Math.Max(len, 0)];
-                if (len > 0) Marshal.Copy(bodyPtr, body, 0, len);
-            }
+            var body = ExtensionObjectBody(v, out string typeId);
             return DecodeBody(body, typeId) ?? new Dictionary<string, object?>(StringComparer.Ordinal)
             {
                 [StatusKey] = $"ExtensionObject of data type '{typeId}' has no body or no readable DataTypeDefinition.",
@@ -300,15 +293,28 @@ namespace FenleVo
             }
         }
 
+        /// <summary>
+        /// Copies an ExtensionObject value's binary body out of the native layer, with its data type
+        /// id; null when the value carries none.
+        /// </summary>
+        private static byte[] ExtensionObjectBody(Variant v, out string typeId)
+        {
+            typeId = null;
+            if (DLL.GarlavexUa_Variant_GetExtensionObject(v.Handle, out IntPtr typePtr, out IntPtr bodyPtr, out int len) == 0)
+                return null;
+            typeId = Marshal.PtrToStringUTF8(typePtr);
+            var body = new byte[Math.Max(len, 0)];
+            if (len > 0) Marshal.Copy(bodyPtr, body, 0, len);
+            return body;
+        }
+
         private StructDefinition ParseDefinitionFromVariant(Variant v, string nodeId)
         {
             // The value is a StructureDefinition extension object: DefaultEncodingId, BaseDataType,
             // StructureType, then the fields, each Name, Description, DataType, ValueRank,
             // ArrayDimensions, MaxStringLength and IsOptional.
-            if (DLL.GarlavexUa_Variant_GetExtensionObject(v.Handle, out _, out IntPtr bodyPtr, out int len) == 0 || len <= 0)
-                return null;
-            var body = new byte[len];
-            Marshal.Copy(bodyPtr, body, 0, len);
+            var body = ExtensionObjectBody(v, out _);
+            if (body == null || body.Length == 0) return null;
             using var br = new System.IO.BinaryReader(new System.IO.MemoryStream(body, writable: false));
             var def = new StructDefinition
             {

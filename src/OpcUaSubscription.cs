@@ -119,7 +119,7 @@ public sealed class OpcUaSubscription : IDisposable
         if (filter is not null && !TryApplyDataChangeFilterReflect(mi, filter, out var fNote))
         {
             try { Session?.Events?.RaiseServerEvent(this, OpcUaEventCategory.Diagnostic,
-                OpcUaEventSeverity.Warn, nodeId, $"DataChangeFilter 未生效 ({fNote}), filter 仅缓存"); } catch { }
+                OpcUaEventSeverity.Warn, nodeId, $"DataChangeFilter 未生效 ({fNote}), filter 仅缓存供重建用"); } catch { }
         }
         return mi;
     }
