@@ -93,11 +93,9 @@ static cpoint_t *cp_take(const uint8_t *bytes, int len)
 
 static uint32_t browse_one(const char *id, int nc_mask, UaBrowseResult **out)
 {
-    char canon[512];
-    if (!nodeid_canon(id, canon, sizeof canon)) return SC_BAD_NODE_ID_INVALID;
-    node_t *n = node_find_canon(canon);
-    if (!n) return SC_BAD_NODE_ID_UNKNOWN;
-    uint32_t count;
+    uint32_t st, count;
+    node_t *n = node_lookup(id, &st);
+    if (!n) return st;
     UaRef *refs = collect(n, 0, R_HIERARCHICAL, 1, nc_mask, 0xFFFFFFFFu, &count);
     *out = page(refs, count, 0, NULL);
     return SC_GOOD;
@@ -145,10 +143,7 @@ uint32_t GarlavexUa_Session_BrowseWithFilter(uint32_t h, const char *node_id_str
     if (direction < 0 || direction > 2) return SC_BAD_INVALID_ARGUMENT;
     LOCK();
     uint32_t st = sess_check(sess_get(h));
-    char canon[512];
-    node_t *n = NULL;
-    if (st == SC_GOOD && !nodeid_canon(node_id_str, canon, sizeof canon)) st = SC_BAD_NODE_ID_INVALID;
-    else if (st == SC_GOOD && !(n = node_find_canon(canon))) st = SC_BAD_NODE_ID_UNKNOWN;
+    node_t *n = st == SC_GOOD ? node_lookup(node_id_str, &st) : NULL;
     if (n) {
         UaBrowseResult *r = xcalloc(1, sizeof *r);
         r->refs = collect(n, direction, reftype, include_subtypes, filter_node_class, result_mask, &r->count);
@@ -199,10 +194,9 @@ int GarlavexUa_Ref_GetNodeIdString(const UaRef *rd, char *buf, int buf_size)
 /* follows '/'-separated browse names from start down hierarchical references */
 static uint32_t resolve(const char *start, const char *path, node_t **out)
 {
-    char canon[512];
-    if (!nodeid_canon(start, canon, sizeof canon)) return SC_BAD_NODE_ID_INVALID;
-    node_t *n = node_find_canon(canon);
-    if (!n) return SC_BAD_NODE_ID_UNKNOWN;
+    uint32_t st;
+    node_t *n = node_lookup(start, &st);
+    if (!n) return st;
     char *copy = xstrdup(path ? path : ""), *save = NULL;
     for (char *el = strtok_r(copy, "/", &save); el && n; el = strtok_r(NULL, "/", &save))
         n = node_child(n, el);
@@ -306,8 +300,7 @@ uint32_t GarlavexUa_Session_ReadAttributeWithRange(uint32_t h, const char *node_
     LOCK();
     session_t *s = sess_get(h);
     uint32_t st = sess_check(s);
-    node_t *n = NULL;
-    if (st == SC_GOOD && !(n = node_find(node_id_str))) st = nodeid_canon(node_id_str, (char[512]){0}, 512) ? SC_BAD_NODE_ID_UNKNOWN : SC_BAD_NODE_ID_INVALID;
+    node_t *n = st == SC_GOOD ? node_lookup(node_id_str, &st) : NULL;
     UaDataValue *dv = n ? dv_new() : NULL;
     if (n) st = space_read(n, attribute, s->user, dv);
     if (st == SC_GOOD && (!parse_range(index_range, &first, &last) || dv->value.n < 0)) st = SC_BAD_INDEX_RANGE_INVALID;
@@ -331,8 +324,7 @@ uint32_t GarlavexUa_Session_WriteAttributeWithRange(uint32_t h, const char *node
     LOCK();
     session_t *s = sess_get(h);
     uint32_t st = sess_check(s);
-    node_t *n = NULL;
-    if (st == SC_GOOD && !(n = node_find(node_id_str))) st = nodeid_canon(node_id_str, (char[512]){0}, 512) ? SC_BAD_NODE_ID_UNKNOWN : SC_BAD_NODE_ID_INVALID;
+    node_t *n = st == SC_GOOD ? node_lookup(node_id_str, &st) : NULL;
     UaVariant part, full;
     var_init(&part);
     var_init(&full);

@@ -157,14 +157,8 @@ static void sid_remove(uint32_t sid)
 
 static void set_status_node(const char *id, int type, int64_t i, const char *text)
 {
-    node_t *n = node_find(id);
-    if (!n) return;
-    UaVariant v;
-    var_init(&v);
-    if (type == T_LTEXT) var_set_ltext(&v, NULL, text);
-    else var_set_int(&v, type, i);
-    if (!var_equal(&v, &n->dv.value)) space_set_value(n, &v);
-    var_clear(&v);
+    if (type == T_LTEXT) space_update_ltext(node_find(id), text);
+    else space_update_int(node_find(id), type, i);
 }
 
 uint32_t srv_state_change(int state, int64_t estimated_return, uint32_t seconds, const char *reason, int restart)
@@ -575,23 +569,13 @@ int GarlavexUa_Session_FindNamespaceIndex(uint32_t h, const char *uri)
 
 /* ---------------- read / write ---------------- */
 
-/* looks up a node for a service: *st gets BadNodeIdInvalid / BadNodeIdUnknown */
-static node_t *lookup(const char *text, uint32_t *st)
-{
-    char canon[512];
-    if (!nodeid_canon(text, canon, sizeof canon)) { *st = SC_BAD_NODE_ID_INVALID; return NULL; }
-    node_t *n = node_find_canon(canon);
-    *st = n ? SC_GOOD : SC_BAD_NODE_ID_UNKNOWN;
-    return n;
-}
-
 UaDataValue *GarlavexUa_Session_ReadNode(uint32_t h, const char *node_id_str, int attribute, uint32_t *out_status)
 {
     UaDataValue *dv = NULL;
     LOCK();
     session_t *s = sess_get(h);
     uint32_t st = sess_check(s);
-    node_t *n = st == SC_GOOD ? lookup(node_id_str, &st) : NULL;
+    node_t *n = st == SC_GOOD ? node_lookup(node_id_str, &st) : NULL;
     if (n) {
         dv = dv_new();
         st = space_read(n, attribute, s->user, dv);
@@ -608,7 +592,7 @@ uint32_t GarlavexUa_Session_WriteNode(uint32_t h, const char *node_id_str, int a
     LOCK();
     session_t *s = sess_get(h);
     uint32_t st = sess_check(s);
-    node_t *n = st == SC_GOOD ? lookup(node_id_str, &st) : NULL;
+    node_t *n = st == SC_GOOD ? node_lookup(node_id_str, &st) : NULL;
     if (n && !variant) st = SC_INVALID_ARGUMENT;
     else if (n && attribute == A_VALUE) st = space_write_value(n, variant, s->user);
     else if (n) st = space_has_attr(n, attribute) ? SC_BAD_NOT_WRITABLE : SC_BAD_ATTRIBUTE_INVALID;
@@ -625,7 +609,7 @@ uint32_t GarlavexUa_Session_ReadNodes(uint32_t h, const char **node_id_strs, con
     uint32_t st = sess_check(s);
     for (uint32_t i = 0; st == SC_GOOD && i < count; i++) {
         uint32_t ist;
-        node_t *n = lookup(node_id_strs[i], &ist);
+        node_t *n = node_lookup(node_id_strs[i], &ist);
         out_values[i] = NULL;
         if (!n) continue;
         UaDataValue *dv = dv_new();

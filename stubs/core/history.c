@@ -74,13 +74,11 @@ void hist_append(node_t *n, const UaDataValue *dv)
 /* session and node checks of every history service; *st gets the failure */
 static node_t *hist_node(uint32_t h, const char *id, int for_events, uint32_t *st)
 {
-    char canon[512];
-    node_t *n = NULL;
     *st = sess_check(sess_get(h));
     if (*st != SC_GOOD) return NULL;
-    if (!nodeid_canon(id, canon, sizeof canon)) *st = SC_BAD_NODE_ID_INVALID;
-    else if (!(n = node_find_canon(canon))) *st = SC_BAD_NODE_ID_UNKNOWN;
-    else if (for_events ? !n->notifier : !n->historizing) *st = SC_BAD_HISTORY_UNSUPPORTED;
+    node_t *n = node_lookup(id, st);
+    if (!n) return NULL;
+    if (for_events ? !n->notifier : !n->historizing) *st = SC_BAD_HISTORY_UNSUPPORTED;
     return *st == SC_GOOD ? n : NULL;
 }
 
@@ -186,8 +184,6 @@ uint32_t GarlavexUa_Session_HistoryReadModified(uint32_t h, const char *id, int6
 
 /* ---------------- values at a time ---------------- */
 
-static int is_integer(int t) { return t >= T_SBYTE && t <= T_UINT64; }
-
 /* The value at time t (Part 13 bounding values): the raw value at t, else the interpolation
    between the one before and the one after, else (nothing after) the value before, extrapolated
    as Uncertain; nothing before gives BadNoData. Simple bounds take the nearest values whatever
@@ -209,7 +205,7 @@ static void value_at(const dvs_t *d, int64_t t, int simple, UaDataValue *out)
     if (pa->status) out->status = SC_UNCERTAIN_DATA_SUBNORMAL;
     if (!var_to_double(&pb->value, &x) || !var_to_double(&pa->value, &y)) return;  /* stepped */
     double v = x + (y - x) * (double)(t - pb->source_ts) / (double)(pa->source_ts - pb->source_ts);
-    if (is_integer(pb->value.type)) var_set_int(&out->value, pb->value.type, llround(v));
+    if (type_is_int(pb->value.type)) var_set_int(&out->value, pb->value.type, llround(v));
     else var_set_double(&out->value, pb->value.type, v);
 }
 

@@ -21,36 +21,6 @@
 
 static void put_out(UaVariant **out, uint32_t *n_out, UaVariant *v) { out[(*n_out)++] = v; }
 
-/* sets a variable through space_set_value when the value differs */
-static void set_var(node_t *n, const UaVariant *v)
-{
-    if (n && !var_equal(&n->dv.value, v)) space_set_value(n, v);
-}
-
-static void set_ltext(node_t *n, const char *text)
-{
-    UaVariant v; var_init(&v);
-    var_set_ltext(&v, NULL, text);
-    set_var(n, &v);
-    var_clear(&v);
-}
-
-static void set_int(node_t *n, int type, int64_t i)
-{
-    UaVariant v; var_init(&v);
-    var_set_int(&v, type, i);
-    set_var(n, &v);
-    var_clear(&v);
-}
-
-static void set_double(node_t *n, double d)
-{
-    UaVariant v; var_init(&v);
-    var_set_double(&v, T_DOUBLE, d);
-    set_var(n, &v);
-    var_clear(&v);
-}
-
 static int get_bool(const node_t *n) { return n && n->dv.value.type == T_BOOLEAN && n->dv.value.v.i; }
 
 /* the parent type of a type-level method (inverse HasComponent), or NULL */
@@ -114,8 +84,8 @@ static node_t *svar(const alarm_cfg_t *a, const char *name) { return a->shelving
 /* a two-state variable (text + Id) */
 static void set_state(const alarm_cfg_t *a, const char *name, int on, const char *on_text, const char *off_text)
 {
-    set_ltext(cvar(a, name), on ? on_text : off_text);
-    set_int(cvar_id(a, name), T_BOOLEAN, on);
+    space_update_ltext(cvar(a, name), on ? on_text : off_text);
+    space_update_int(cvar_id(a, name), T_BOOLEAN, on);
 }
 
 static int is_enabled(const alarm_cfg_t *a) { return get_bool(cvar_id(a, "EnabledState")); }
@@ -133,7 +103,7 @@ static int is_shelved(const alarm_cfg_t *a) { return strcmp(shelved_state(a), "U
 static void update_retain(const alarm_cfg_t *a)
 {
     int retain = is_enabled(a) && (is_active(a) || !is_acked(a) || !is_confirmed(a));
-    set_int(cvar(a, "Retain"), T_BOOLEAN, retain);
+    space_update_int(cvar(a, "Retain"), T_BOOLEAN, retain);
 }
 
 static void set_shelving(const alarm_cfg_t *a, const char *state, double unshelve_ms, int64_t unshelve_at)
@@ -141,8 +111,8 @@ static void set_shelving(const alarm_cfg_t *a, const char *state, double unshelv
     alarm_rt_t *rt = alarm_rt(a);
     rt->unshelve_at = unshelve_at;
     rt->shown_at = now_filetime();
-    set_ltext(svar(a, "CurrentState"), state);
-    set_double(svar(a, "UnshelveTime"), unshelve_ms);
+    space_update_ltext(svar(a, "CurrentState"), state);
+    space_update_double(svar(a, "UnshelveTime"), unshelve_ms);
 }
 
 /* emits the condition's event (none while shelved) and keeps Message, Severity and EventId */
@@ -150,13 +120,13 @@ static void cond_event(const alarm_cfg_t *a, const char *what)
 {
     if (is_shelved(a)) return;
     char *text = what ? xprintf("%s (%s)", a->message, what) : xstrdup(a->message);
-    set_ltext(cvar(a, "Message"), text);
-    set_int(cvar(a, "Severity"), T_UINT16, a->severity);
+    space_update_ltext(cvar(a, "Message"), text);
+    space_update_int(cvar(a, "Severity"), T_UINT16, a->severity);
     ev_t *e = ev_emit(a->source, a->severity, text, "i=2915", a->condition);
     free(text);
     UaVariant v; var_init(&v);
     var_set_bytes(&v, e->event_id, sizeof e->event_id);
-    set_var(cvar(a, "EventId"), &v);
+    space_update(cvar(a, "EventId"), &v);
     var_clear(&v);
 }
 
@@ -209,7 +179,7 @@ static uint32_t event_method(node_t *object, node_t *method, UaVariant **in, con
         return SC_BAD_EVENT_ID_UNKNOWN;
     if (state && !strcmp(state, "AckedState") && is_acked(a)) return SC_BAD_CONDITION_BRANCH_ALREADY_ACKED;
     if (state && !strcmp(state, "ConfirmedState") && is_confirmed(a)) return SC_BAD_CONDITION_BRANCH_ALREADY_CONFIRMED;
-    if (!state || (in[1]->v.s && *in[1]->v.s)) set_var(cvar(a, "Comment"), in[1]);
+    if (!state || (in[1]->v.s && *in[1]->v.s)) space_update(cvar(a, "Comment"), in[1]);
     return SC_GOOD;
 }
 
@@ -374,8 +344,8 @@ static void file_props(int file)
     struct stat st;
     int open_count = 0;
     for (fhandle_t *h = s_handles; h; h = h->next) if (h->file == file) open_count++;
-    set_int(fvar(file, "Size"), T_UINT64, stat(g_srv.files[file].path, &st) ? 0 : (int64_t)st.st_size);
-    set_int(fvar(file, "OpenCount"), T_UINT16, open_count);
+    space_update_int(fvar(file, "Size"), T_UINT64, stat(g_srv.files[file].path, &st) ? 0 : (int64_t)st.st_size);
+    space_update_int(fvar(file, "OpenCount"), T_UINT16, open_count);
 }
 
 /* closes the handles of sessions that are gone, then updates every file object */
@@ -566,7 +536,7 @@ void alarm_tick(int64_t now)
         if (now >= rt->unshelve_at) set_shelving(a, "Unshelved", 0, 0);
         else if (now - rt->shown_at >= 10000000LL) {      /* UnshelveTime counts down once a second */
             rt->shown_at = now;
-            set_double(svar(a, "UnshelveTime"), (double)(rt->unshelve_at - now) / 10000.0);
+            space_update_double(svar(a, "UnshelveTime"), (double)(rt->unshelve_at - now) / 10000.0);
         }
     }
     files_refresh();

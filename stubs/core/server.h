@@ -87,6 +87,7 @@
 enum { T_NULL, T_BOOLEAN, T_SBYTE, T_BYTE, T_INT16, T_UINT16, T_INT32, T_UINT32, T_INT64, T_UINT64,
        T_FLOAT, T_DOUBLE, T_STRING, T_DATETIME, T_GUID, T_BYTESTRING, T_XML, T_NODEID, T_EXPNODEID,
        T_STATUSCODE, T_QNAME, T_LTEXT, T_EXTOBJ, T_DATAVALUE, T_VARIANT, T_DIAG };
+static inline int type_is_int(int t) { return t >= T_SBYTE && t <= T_UINT64; }
 enum { A_NODEID = 1, A_NODECLASS, A_BROWSENAME, A_DISPLAYNAME, A_DESCRIPTION, A_EVENTNOTIFIER = 12,
        A_VALUE, A_DATATYPE, A_VALUERANK, A_ACCESSLEVEL = 17, A_USERACCESSLEVEL, A_HISTORIZING = 20,
        A_EXECUTABLE, A_DATATYPEDEFINITION = 23 };
@@ -214,6 +215,8 @@ extern pthread_mutex_t g_lock;  /* recursive; guards the server and all sessions
 
 node_t *node_find(const char *id_text);           /* canonicalizes; also finds registered aliases */
 node_t *node_find_canon(const char *canon);
+node_t *node_lookup(const char *id_text, uint32_t *st);  /* node_find for a service: *st gets Good,
+                                                            BadNodeIdInvalid or BadNodeIdUnknown */
 int     nodeid_canon(const char *in, char *out, size_t cap); /* 1 when the text is a valid node id */
 void    node_add_ref(node_t *src, int type, node_t *dst);     /* adds forward + inverse */
 int     reftype_is_subtype(int type, int base);               /* type == base or below it */
@@ -232,6 +235,11 @@ uint32_t space_read(node_t *n, int attr, const char *user, UaDataValue *out);
 uint32_t space_write_value(node_t *n, const UaVariant *v, const char *user);
 /* Sets a value from inside the server (no access checks); feeds subscriptions and history. */
 void     space_set_value(node_t *n, const UaVariant *v);
+/* space_set_value when the value differs; nothing for a NULL node */
+void     space_update(node_t *n, const UaVariant *v);
+void     space_update_int(node_t *n, int type, int64_t i);
+void     space_update_double(node_t *n, double d);
+void     space_update_ltext(node_t *n, const char *text);
 /* 1 when v may be stored in a variable of builtin type vtype and rank; converts ByteString text. */
 int      space_coerce(int vtype, int rank, const UaVariant *v, UaVariant *out);
 int      type_from_name(const char *name);          /* "Double" → T_DOUBLE, 0 if unknown */

@@ -98,6 +98,15 @@ node_t *node_find(const char *id_text)
     return node_find_canon(canon);
 }
 
+node_t *node_lookup(const char *id_text, uint32_t *st)
+{
+    char canon[512];
+    if (!nodeid_canon(id_text, canon, sizeof canon)) { *st = SC_BAD_NODE_ID_INVALID; return NULL; }
+    node_t *n = node_find_canon(canon);
+    *st = n ? SC_GOOD : SC_BAD_NODE_ID_UNKNOWN;
+    return n;
+}
+
 void alias_add(const char *alias_canon, node_t *n)
 {
     alias_t *a = xcalloc(1, sizeof *a);
@@ -749,8 +758,6 @@ static int int_fits(int type, int64_t v, int big)
     return 0;
 }
 
-static int is_int(int t) { return t >= T_SBYTE && t <= T_UINT64; }
-
 int space_coerce(int vtype, int rank, const UaVariant *v, UaVariant *out)
 {
     var_init(out);
@@ -758,7 +765,7 @@ int space_coerce(int vtype, int rank, const UaVariant *v, UaVariant *out)
     if (vtype == T_VARIANT) return var_copy(out, v);
     if ((rank < 0) != (v->n < 0) || v->type == T_NULL) return 0;
     if (v->type == vtype) return var_copy(out, v);
-    if (is_int(vtype) && is_int(v->type)) {
+    if (type_is_int(vtype) && type_is_int(v->type)) {
         int n = v->n < 0 ? 1 : v->n;
         for (int i = 0; i < n; i++) {
             const UaScalar *s = v->n < 0 ? &v->v : &v->a[i];
@@ -789,6 +796,35 @@ void space_set_value(node_t *n, const UaVariant *v)
     if (n->historizing) hist_append(n, &n->dv);
     subs_value_changed(n);
     alarm_on_value(n);
+}
+
+void space_update(node_t *n, const UaVariant *v)
+{
+    if (n && !var_equal(&n->dv.value, v)) space_set_value(n, v);
+}
+
+void space_update_int(node_t *n, int type, int64_t i)
+{
+    UaVariant v; var_init(&v);
+    var_set_int(&v, type, i);
+    space_update(n, &v);
+    var_clear(&v);
+}
+
+void space_update_double(node_t *n, double d)
+{
+    UaVariant v; var_init(&v);
+    var_set_double(&v, T_DOUBLE, d);
+    space_update(n, &v);
+    var_clear(&v);
+}
+
+void space_update_ltext(node_t *n, const char *text)
+{
+    UaVariant v; var_init(&v);
+    var_set_ltext(&v, NULL, text);
+    space_update(n, &v);
+    var_clear(&v);
 }
 
 uint32_t space_write_value(node_t *n, const UaVariant *v, const char *user)

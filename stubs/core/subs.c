@@ -457,13 +457,12 @@ uint32_t GarlavexUa_Session_TransferSubscriptions(uint32_t h, const uint32_t *id
 
 static uint32_t add_data_item(sub_t *sb, const char *text, int attr, double sampling, OnDataChange cb, void *ctx, uint32_t *out_mi)
 {
-    char canon[512];
-    if (!text || !nodeid_canon(text, canon, sizeof canon)) return SC_BAD_NODE_ID_INVALID;
-    node_t *n = node_find(text);
-    if (!n) return SC_BAD_NODE_ID_UNKNOWN;
+    uint32_t st;
+    node_t *n = node_lookup(text, &st);
+    if (!n) return st;
     UaDataValue probe;
     dv_zero(&probe);
-    uint32_t st = space_read(n, attr, sb->user, &probe);
+    st = space_read(n, attr, sb->user, &probe);
     var_clear(&probe.value);
     if (st != SC_GOOD) return st;
     item_t *it = item_new(sb, n, attr);
@@ -506,16 +505,12 @@ uint32_t GarlavexUa_Subscription_AddEventItem(uint32_t id, const char *node_id, 
 {
     if (!out_mi) return SC_INVALID_ARGUMENT;
     *out_mi = 0;
-    char canon[512];
     LOCK();
     sub_t *sb = sub_find(id);
-    node_t *n = NULL;
-    uint32_t st = SC_GOOD;
-    if (!sb) st = SC_BAD_SUBSCRIPTION_INVALID;
-    else if (!node_id || !nodeid_canon(node_id, canon, sizeof canon)) st = SC_BAD_NODE_ID_INVALID;
-    else if (!(n = node_find(node_id))) st = SC_BAD_NODE_ID_UNKNOWN;
-    else if (!space_has_attr(n, A_EVENTNOTIFIER)) st = SC_BAD_ATTRIBUTE_INVALID;
-    else {
+    uint32_t st = SC_BAD_SUBSCRIPTION_INVALID;
+    node_t *n = sb ? node_lookup(node_id, &st) : NULL;
+    if (n && !space_has_attr(n, A_EVENTNOTIFIER)) st = SC_BAD_ATTRIBUTE_INVALID;
+    else if (n) {
         item_t *it = item_new(sb, n, A_EVENTNOTIFIER);
         it->ecb = cb;
         it->ctx = ctx;

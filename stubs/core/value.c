@@ -9,7 +9,6 @@
 #include "server.h"
 
 static int is_text_type(int t) { return t == T_STRING || t == T_XML || t == T_NODEID || t == T_EXPNODEID || t == T_GUID; }
-static int is_int_type(int t) { return t >= T_SBYTE && t <= T_UINT64; }
 
 void scalar_clear(int type, UaScalar *s)
 {
@@ -93,7 +92,7 @@ int var_equal(const UaVariant *a, const UaVariant *b)
 static int get_int(const UaVariant *v, int64_t *out, int *big)
 {
     *big = 0;
-    if (!v || v->n >= 0 || !is_int_type(v->type)) return 0;
+    if (!v || v->n >= 0 || !type_is_int(v->type)) return 0;
     if (v->type == T_UINT64 && (uint64_t)v->v.i > (uint64_t)INT64_MAX) { *big = 1; return 1; }
     *out = v->v.i;
     return 1;
