@@ -20,8 +20,9 @@ namespace FenleVo
     /// 与其下挂的 Event MonitoredItem, 暴露 EventArrived 事件。
     /// <para>持有容器 subscription 防止被 GC; 事件触发时调用回调并向
     /// 上派发到 <see cref="GarlavexOpcUa.Events"/>。
-    /// 当连接重连后容器 sub 被 Transfer 或重建, 本类的 MonitoredItem 需重新注册 —
-    /// 通过 Session.Events.Reconnected 事件自动触发 RecreateAsync 恢复。</para>
+    /// 当连接重连后容器 sub 被 Transfer, MonitoredItem 随之迁移(队列保留), 无需处理;
+    /// 容器被重建(新句柄)时旧 MI 随旧 sub 消亡 — 容器重建完成后经其 Rebuilt 事件
+    /// 触发 RecreateAsync, 在新句柄上重新注册。</para>
     /// </summary>
     public sealed class OpcUaEventSubscription : IDisposable
     {
@@ -48,14 +49,8 @@ namespace FenleVo
         {
             _container = c;
             _ownsContainer = owns;
-            // 自动订阅 Session.Events.Reconnected, 连接恢复时 native sub 已重建
-            // 但本类的 MonitoredItem handle 已失效, 需 re-add 恢复。
-            try
-            {
-                if (Session?.Events != null)
-                    Session.Events.Reconnected += OnSessionReconnected;
-            }
-            catch { /* Events EventHandler 不可用时退化为静默(容器级保护) */ }
+            // 订阅容器的 Rebuilt: 容器重建后本类的 MonitoredItem 已随旧 sub 失效, 需 re-add 恢复。
+            c.Rebuilt += OnContainerRebuilt;
         }
 
         internal void KeepAlive(DLL.OnEvent cb) { _keepAlive = cb; }
@@ -243,7 +238,7 @@ namespace FenleVo
             catch { /* 事件向上传播失败不影响业务事件分发 */ }
         }
 
-        private async void OnSessionReconnected(object sender, ConnectionEventArgs e)
+        private async void OnContainerRebuilt()
         {
             try
             {
@@ -256,8 +251,8 @@ namespace FenleVo
             catch { }
         }
 
-        /// <summary>连接恢复后容器 sub 经 Transfer 恢复(旧 MI 仍在)或被重建(旧 MI 失效)。
-        /// 此方法删除旧 MI 后重新注册 Event MonitoredItem。</summary>
+        /// <summary>容器 sub 被重建(旧 MI 已随旧 sub 失效)后调用,
+        /// 在容器的新句柄上重新注册 Event MonitoredItem; 旧 id 不在新句柄上删除。</summary>
         internal async System.Threading.Tasks.Task<StatusCode> RecreateAsync()
         {
             // 使用 Task.Run 避免阻塞当前线程
@@ -276,7 +271,6 @@ namespace FenleVo
                     }
                     uint oldMi = _monitoredItemHandle;
                     _monitoredItemHandle = 0;
-                    if (oldMi != 0) { try { DLL.GarlavexUa_MonitoredItem_Delete(_container.Handle, oldMi); } catch { } }
 
                     if (_keepAlive == null)
                         return StatusCode.Bad;
@@ -311,13 +305,8 @@ namespace FenleVo
 
         public void Dispose()
         {
-            // 取消 Reconnected 订阅, 防止已 Dispose 的对象仍收到事件
-            try
-            {
-                if (Session?.Events != null)
-                    Session.Events.Reconnected -= OnSessionReconnected;
-            }
-            catch { /* 非核心操作 */ }
+            // 取消容器 Rebuilt 订阅, 防止已 Dispose 的对象仍收到事件
+            if (_container != null) _container.Rebuilt -= OnContainerRebuilt;
 
             // 无论托管容器 sub 是否 owned, 至少删除 MI。
             if (_ownsContainer)

@@ -12,6 +12,8 @@ public sealed class OpcUaSubscription : IDisposable
     internal GarlavexOpcUa Session { get; }
     internal uint Handle        { get; private set; }
     public event EventHandler<DataChangeEventArgs>? DataChanged;
+    /// <summary>显式重建(新句柄)并重新添加缓存 MI 之后触发; Transfer 恢复时不触发。</summary>
+    internal event Action? Rebuilt;
 
     public double PublishingIntervalMs { get; private set; }
     public uint   SubscriptionId       { get; private set; }
@@ -524,6 +526,7 @@ public sealed class OpcUaSubscription : IDisposable
                     }
                     catch { failed++; }
                 }
+                try { Rebuilt?.Invoke(); } catch { }
                 Session?.Events?.RaiseServerEvent(this, OpcUaEventCategory.SubscriptionRestored,
                     OpcUaEventSeverity.Info, $"sub={oldSubId}→{SubscriptionId}",
                     $"已重建 {recovered} 个 MI" + (failed > 0 ? $", 失败 {failed}" : ""));

@@ -43,15 +43,18 @@ public sealed class ReconnectTests
             new DataChangeFilter { DeadbandType = DeadbandType.Absolute, DeadbandValue = 5 });
         uint briefId = brief.SubscriptionId;
         using var events = ua.SubscribeEvents();
+        using var briefEvents = ua.SubscribeEvents(null, brief);    // its item follows brief's rebuild
         var messages = new List<string>();
+        var briefMessages = new List<string>();
         events.EventArrived += (_, e) => { lock (messages) messages.Add(e.Message); };
+        briefEvents.EventArrived += (_, e) => { lock (briefMessages) briefMessages.Add(e.Message); };
         int reconnecting = 0, reconnected = 0, restored = 0;
         ua.Events.Reconnecting += (_, _) => Interlocked.Increment(ref reconnecting);
         ua.Events.Reconnected += (_, _) => Interlocked.Increment(ref reconnected);
         ua.Events.SubscriptionRestored += (_, _) => Interlocked.Increment(ref restored);
 
         Sim.StateChange(ua, restart: true, downMs: 1500);
-        Assert.True(StandIn.WaitFor(() => restored == 4, 20000));   // two data, event container, event item
+        Assert.True(StandIn.WaitFor(() => restored == 4, 20000));   // three containers, brief's event item
         Assert.Equal((1, 1, SessionState.Connected), (reconnecting, reconnected, ua.State));
         Assert.NotEqual(briefId, brief.SubscriptionId);
 
@@ -60,12 +63,14 @@ public sealed class ReconnectTests
         Sim.Write(ua, m, v);
         Sim.StateChange(ua);
         Assert.True(seen.Wait(n, v) && seenBrief.Wait(m, v));
-        Assert.True(StandIn.WaitFor(() => { lock (messages) return messages.Contains(Sim.ServerEvent); }));
+        Assert.True(StandIn.WaitFor(() => { lock (messages) lock (briefMessages)
+            return messages.Contains(Sim.ServerEvent) && briefMessages.Contains(Sim.ServerEvent); }));
         Sim.Write(ua, n, v + 1);                          // delivered after anything queued before it
         Sim.Write(ua, m, v + 1);                          // held back: the rebuilt item keeps its deadband
         Sim.Write(ua, m, v + 10);
         Assert.True(seen.Wait(n, v + 1) && seenBrief.Wait(m, v + 10));
         Assert.Equal((1, 1, 0), (seen.Count(n, v), seenBrief.Count(m, v), seenBrief.Count(m, v + 1)));
-        lock (messages) Assert.Single(messages, Sim.ServerEvent);
+        lock (messages) Assert.Equal((1, 1), (messages.Count(x => x == Sim.ServerEvent), messages.Count(x => x == "Server running")));
+        lock (briefMessages) Assert.Single(briefMessages, Sim.ServerEvent);
     }
 }
