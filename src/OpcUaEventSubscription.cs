@@ -36,6 +36,9 @@ namespace FenleVo
         private object _eventFilterDef;       // 缓存自定义 filter 元数据 (EventFilter)
         private readonly object _recreateLock = new object();
 
+        /// <summary>当前 Event MonitoredItem 的 id (容器重建后随 re-add 更新), 供 ConditionRefresh2 使用。</summary>
+        public uint MonitoredItemId => _monitoredItemHandle;
+
         /// <summary>定义事件触发时的回调。原生层会在线程池回调。</summary>
         public event EventHandler<EventArrivedEventArgs> EventArrived;
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Reflection;
 using System.Text;
 
 namespace FenleVo.Tests;
@@ -126,7 +125,7 @@ public sealed class AlarmTests
         var (other, otherSeen) = Watch(ua);
         using var _ = sub;
         using var __ = other;
-        var mi = (uint)typeof(OpcUaEventSubscription).GetField("_monitoredItemHandle", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(sub)!;
+        var mi = sub.MonitoredItemId;
 
         Assert.Equal(StatusCode.Good, ua.ConditionRefresh(container.SubscriptionId));
         Assert.True(StandIn.WaitFor(() => seen.Count(e => e.EventType == "i=2788") == 1));
