@@ -239,6 +239,9 @@ internal static class DLL
     public static extern int GarlavexUa_Variant_GetInt64(IntPtr v, out long o);
 
     [DllImport(Lib, CallingConvention = Cc)]
+    public static extern int GarlavexUa_Variant_SetUInt64(IntPtr v, ulong value);
+
+    [DllImport(Lib, CallingConvention = Cc)]
     public static extern int GarlavexUa_Variant_SetDouble(IntPtr v, double value);
 
     [DllImport(Lib, CallingConvention = Cc)]
@@ -252,6 +255,12 @@ internal static class DLL
 
     [DllImport(Lib, CallingConvention = Cc)]
     public static extern IntPtr GarlavexUa_Variant_GetString(IntPtr v);
+
+    [DllImport(Lib, CallingConvention = Cc)]
+    public static extern int GarlavexUa_Variant_SetByteString(IntPtr v, [In] byte[] data, int length);
+
+    [DllImport(Lib, CallingConvention = Cc)]
+    public static extern int GarlavexUa_Variant_GetByteString(IntPtr v, out IntPtr out_data, out int out_len);
 
     [DllImport(Lib, CallingConvention = Cc)]
     public static extern int GarlavexUa_Variant_SetDateTime(IntPtr v, long value);

@@ -183,7 +183,7 @@ namespace FenleVo
             EnsureMethodsResolved();
 
             using var arg0 = new Variant { UInt32 = _fileHandle };
-            using var arg1 = new Variant { Int64 = (long)pos };
+            using var arg1 = new Variant { UInt64 = pos };
             IReadOnlyList<Variant>? outs = null;
             try
             {
@@ -364,26 +364,25 @@ namespace FenleVo
         }
 
         /// <summary>
-        /// Упаковывает byte[] в Variant как строку в ISO-8859-1 (взаимно-однозначное отображение байт ↔ символ).
+        /// Упаковывает byte[] в Variant как ByteString (аргумент Data метода Write).
         /// </summary>
         private static Variant BuildByteStringVariant(byte[] data)
         {
             var v = new Variant();
             if (data == null || data.Length == 0)
             {
-                v.String = string.Empty;
+                v.ByteString = Array.Empty<byte>();
                 return v;
             }
-            // ISO-8859-1 — bijective mapping 1byte ↔ char. Cross-platform stable.
-            v.String = Encoding.GetEncoding("ISO-8859-1").GetString(data);
+            v.ByteString = data;
             return v;
         }
 
         private static byte[] ExtractByteString(Variant v)
         {
             if (v == null) return Array.Empty<byte>();
-            if (v.AsString is { Length: > 0 } s)
-                return Encoding.GetEncoding("ISO-8859-1").GetBytes(s);
+            if (v.AsByteString is { Length: > 0 } b)
+                return b;
             return Array.Empty<byte>();
         }
 

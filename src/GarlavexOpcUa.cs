@@ -52,14 +52,14 @@ namespace FenleVo
             }
         }
 
-        /// <summary>把 EventId 字节逐字节映射为字符串 Variant。</summary>
+        /// <summary>把 EventId 字节放入 ByteString Variant (EventId 的标准类型)。</summary>
         private static Variant BuildEventIdVariant(byte[] eventId)
         {
             var v = new Variant();
             if (eventId == null || eventId.Length == 0)
-                v.String = string.Empty;
+                v.ByteString = Array.Empty<byte>();
             else
-                v.String = Encoding.GetEncoding("ISO-8859-1").GetString(eventId);
+                v.ByteString = eventId;
             return v;
         }
 

@@ -159,7 +159,7 @@ namespace FenleVo
                 case int i32:            r.Int32    = i32; break;
                 case uint u32:           r.UInt32   = u32; break;
                 case long i64:           r.Int64    = i64; break;
-                case ulong u64:          r.Int64    = (long)u64; break;
+                case ulong u64:          r.UInt64   = u64; break;
                 case float f:            r.Float    = f;   break;
                 case double d:           r.Double   = d;   break;
                 case string s:           r.String   = s;   break;

@@ -37,9 +37,11 @@ public sealed class Variant : IDisposable
     public int Int32 { set => DLL.GarlavexUa_Variant_SetInt32(Handle, value); }
     public uint UInt32 { set => DLL.GarlavexUa_Variant_SetUInt32(Handle, value); }
     public long Int64 { set => DLL.GarlavexUa_Variant_SetInt64(Handle, value); }
+    public ulong UInt64 { set => DLL.GarlavexUa_Variant_SetUInt64(Handle, value); }
     public float Float { set => DLL.GarlavexUa_Variant_SetFloat(Handle, value); }
     public double Double { set => DLL.GarlavexUa_Variant_SetDouble(Handle, value); }
     public string? String { set => DLL.GarlavexUa_Variant_SetString(Handle, value); }
+    public byte[] ByteString { set => DLL.GarlavexUa_Variant_SetByteString(Handle, value, value.Length); }
     public DateTime DateTime { set => DLL.GarlavexUa_Variant_SetDateTime(Handle, value.ToFileTimeUtc()); }
 
     //获取相应类型的内容
@@ -54,6 +56,16 @@ public sealed class Variant : IDisposable
         {
             IntPtr p = DLL.GarlavexUa_Variant_GetString(Handle);
             return p == IntPtr.Zero ? null : Marshal.PtrToStringUTF8(p);
+        }
+    }
+    public byte[]? AsByteString
+    {
+        get
+        {
+            if (DLL.GarlavexUa_Variant_GetByteString(Handle, out IntPtr p, out int len) == 0) return null;
+            var bytes = new byte[Math.Max(len, 0)];
+            if (len > 0) Marshal.Copy(p, bytes, 0, len);
+            return bytes;
         }
     }
     public DateTime? AsDateTime

@@ -170,9 +170,11 @@ int GarlavexUa_Variant_SetInt16(UaVariant *v, int16_t value) { if (!v) return 0;
 int GarlavexUa_Variant_SetInt32(UaVariant *v, int32_t value) { if (!v) return 0; var_set_int(v, T_INT32, value); return 1; }
 int GarlavexUa_Variant_SetUInt32(UaVariant *v, uint32_t value) { if (!v) return 0; var_set_int(v, T_UINT32, value); return 1; }
 int GarlavexUa_Variant_SetInt64(UaVariant *v, int64_t value) { if (!v) return 0; var_set_int(v, T_INT64, value); return 1; }
+int GarlavexUa_Variant_SetUInt64(UaVariant *v, uint64_t value) { if (!v) return 0; var_set_int(v, T_UINT64, (int64_t)value); return 1; }
 int GarlavexUa_Variant_SetDouble(UaVariant *v, double value) { if (!v) return 0; var_set_double(v, T_DOUBLE, value); return 1; }
 int GarlavexUa_Variant_SetFloat(UaVariant *v, float value) { if (!v) return 0; var_set_double(v, T_FLOAT, value); return 1; }
 int GarlavexUa_Variant_SetString(UaVariant *v, const char *utf8) { if (!v) return 0; var_set_string(v, T_STRING, utf8); return 1; }
+int GarlavexUa_Variant_SetByteString(UaVariant *v, const uint8_t *data, int length) { if (!v) return 0; var_set_bytes(v, data, length); return 1; }
 int GarlavexUa_Variant_SetDateTime(UaVariant *v, int64_t value) { if (!v) return 0; var_set_int(v, T_DATETIME, value); return 1; }
 
 int GarlavexUa_Variant_GetBoolean(const UaVariant *v, int *o)
@@ -246,6 +248,14 @@ int GarlavexUa_Variant_GetExtensionObject(const UaVariant *v, const char **out_t
     if (!v || v->n >= 0 || v->type != T_EXTOBJ) return 0;
     *out_type_id = v->v.s;
     *out_body = (const uint8_t *)v->v.s2;
+    *out_len = v->v.len;
+    return 1;
+}
+
+int GarlavexUa_Variant_GetByteString(const UaVariant *v, const uint8_t **out_data, int32_t *out_len)
+{
+    if (!v || v->n >= 0 || v->type != T_BYTESTRING) return 0;
+    *out_data = (const uint8_t *)v->v.s;
     *out_len = v->v.len;
     return 1;
 }

@@ -15,7 +15,7 @@ public sealed class FileTests
         string up = Path.GetTempFileName(), down = Path.GetTempFileName();
         try
         {
-            File.WriteAllText(up, "Grüße, ünïcödé — first line\n" + string.Join("\n", Enumerable.Range(0, 600).Select(i => $"line {i}")));
+            File.WriteAllText(up, "Grüße, ünïcödé — first line\0\n" + string.Join("\n", Enumerable.Range(0, 600).Select(i => $"line {i}")));
             using var file = new OpcUaFile(ua, FileNode);
 
             Assert.Equal(StatusCode.Good, file.UploadFrom(up));
