@@ -576,7 +576,7 @@ public sealed class OpcUaSubscription : IDisposable
         outHandle = 0;
         var cfg = new DLL.SubscriptionConfig();
         DLL.GarlavexUa_SubscriptionConfig_Init(ref cfg);
-        cfg.publishing_interval_ms = _publishingIntervalMs;
+        cfg.publishing_interval_ms = PublishingIntervalMs;
         cfg.lifetime_count         = _lifetimeCount;
         cfg.max_keep_alive_count   = _maxKeepAliveCount;
         cfg.max_notifications      = _maxNotifications;

@@ -36,8 +36,8 @@ public sealed class ReconnectTests
         var seen = new Seen(sub);
         string n = Sim.Item(8), m = Sim.Item(9);
         sub.Add(n);
-        using var brief = ua.CreateSubscription(100);    // lives 300 ms without a session: rebuilt, not transferred
-        brief.Modify(100, lifetimeCount: 3, maxKeepAliveCount: 1);
+        using var brief = ua.CreateSubscription(10000);  // lives 300 ms without a session: rebuilt, not transferred,
+        brief.Modify(100, lifetimeCount: 3, maxKeepAliveCount: 1);   // at the modified interval
         var seenBrief = new Seen(brief);
         brief.Add(m, AttributeId.Value, -1, MonitoringMode.Reporting, 2, true,
             new DataChangeFilter { DeadbandType = DeadbandType.Absolute, DeadbandValue = 5 });
