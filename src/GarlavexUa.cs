@@ -449,7 +449,13 @@ namespace FenleVo
             var nested = LoadDefinition(dataTypeId);
             // Nested structures are read inline from the same reader, so the stream position
             // carries on into the outer structure's next field.
-            if (nested != null) return ReadStruct(br, nested);
+            if (nested != null)
+            {
+                // A nested failure leaves the position unknown, so it fails the outer field as well.
+                var fields = ReadStruct(br, nested);
+                if (fields.TryGetValue(StatusKey, out var failure)) throw new System.IO.InvalidDataException(failure as string);
+                return fields;
+            }
 
             // 兜底：Int32 数字
             return br.ReadInt32();

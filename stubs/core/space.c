@@ -351,8 +351,9 @@ static int encode_field(buf_t *b, int type, const char *text)
     return 1;
 }
 
-/* field list "Name:Type[:optional],..." → (names, types, optional flags) */
-typedef struct { char name[64]; int type; int optional; } field_t;
+/* field list "Name:Type[:optional],..." → (names, types, optional flags); a Type that is no builtin
+   name is a structure DataType's id, kept as text */
+typedef struct { char name[64]; int type; int optional; char dtype[64]; } field_t;
 static int parse_fields(const char *spec, field_t *f, int max)
 {
     int n = 0;
@@ -365,6 +366,7 @@ static int parse_fields(const char *spec, field_t *f, int max)
         if (c2) *c2 = 0;
         snprintf(f[n].name, sizeof f[n].name, "%s", tok);
         f[n].type = type_from_name(c1 + 1);
+        snprintf(f[n].dtype, sizeof f[n].dtype, "%s", f[n].type ? "" : c1 + 1);
         f[n].optional = c2 && !strcmp(c2 + 1, "optional");
         n++;
     }
@@ -384,8 +386,9 @@ static void build_dtdef(node_t *dt, const char *base)
     buf_u32(&b, (uint32_t)kind);
     buf_u32(&b, (uint32_t)n);
     for (int i = 0; i < n; i++) {
-        char id[16];
-        snprintf(id, sizeof id, "i=%d", f[i].type);
+        char id[64];
+        if (f[i].type) snprintf(id, sizeof id, "i=%d", f[i].type);
+        else snprintf(id, sizeof id, "%s", f[i].dtype);
         buf_str(&b, f[i].name);
         buf_ltext(&b, NULL, NULL);
         buf_nodeid(&b, id);

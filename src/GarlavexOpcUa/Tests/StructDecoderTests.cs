@@ -41,5 +41,12 @@ public sealed class StructDecoderTests
         Assert.Equal(new Dictionary<string, object?> { ["Temperature"] = -4.5, ["Count"] = 7 }, decoder.DecodeBody(body, "ns=2;i=3001"));
         Assert.Equal(StructDecoder.StatusKey, Assert.Single(decoder.DecodeBody(body[..10], "ns=2;i=3001")!.Keys, k => k.StartsWith('_')));
         Assert.Null(decoder.DecodeBody(body, "ns=2;s=Demo.Text"));
+
+        // SampleRecord: Sample (a SensorSample: mask, Temperature, Count, Label), then Sequence
+        byte[] Record(int mask, params int[] rest) => BitConverter.GetBytes(mask).Concat(body[4..]).Concat(rest.SelectMany(BitConverter.GetBytes)).ToArray();
+        var nested = decoder.DecodeBody(Record(0, 9), "ns=2;i=3003")!;
+        Assert.Equal((7, 9), (((Dictionary<string, object?>)nested["Sample"]!)["Count"], nested["Sequence"]));
+        // Label present but longer than the body: the stream is lost, so Sequence is not read after it
+        Assert.Equal(StructDecoder.StatusKey, Assert.Single(decoder.DecodeBody(Record(1, 100, 9), "ns=2;i=3003")!.Keys));
     }
 }
