@@ -102,19 +102,23 @@ namespace FenleVo
                 _keepAlive = cb;
             }
 
-            // ─── L0: 始终删除旧 MI 重新创建 ───
-            if (_monitoredItemHandle != 0)
+            // ─── L0: 始终删除旧 MI 重新创建 (与容器重建后的 RecreateAsync 互斥) ───
+            uint mi;
+            lock (_recreateLock)
             {
-                try { DLL.GarlavexUa_MonitoredItem_Delete(_container.Handle, _monitoredItemHandle); } catch { }
-                _monitoredItemHandle = 0;
-            }
+                if (_monitoredItemHandle != 0)
+                {
+                    try { DLL.GarlavexUa_MonitoredItem_Delete(_container.Handle, _monitoredItemHandle); } catch { }
+                    _monitoredItemHandle = 0;
+                }
 
-            StatusCode st = (StatusCode)DLL.GarlavexUa_Subscription_AddEventItem(
-                _container.Handle, objectNodeId, cb, nint.Zero, out uint mi);
-            if (st != StatusCode.Good)
-                throw new OpcUaException($"AddEventItem '{objectNodeId}' failed", st);
-            _monitoredItemHandle = mi;
-            SetEventSpec(objectNodeId, filter);
+                StatusCode st = (StatusCode)DLL.GarlavexUa_Subscription_AddEventItem(
+                    _container.Handle, objectNodeId, cb, nint.Zero, out mi);
+                if (st != StatusCode.Good)
+                    throw new OpcUaException($"AddEventItem '{objectNodeId}' failed", st);
+                _monitoredItemHandle = mi;
+                SetEventSpec(objectNodeId, filter);
+            }
 
             // ─── L1: 反射探测 + 尝试应用自定义 filter ───
             if (filter != null && filter.SelectClauses != null && filter.SelectClauses.Length > 0)
@@ -207,23 +211,26 @@ namespace FenleVo
                 var c = filter.SelectClauses[i];
                 if (i > 0) sb.Append(',');
                 sb.Append("{");
-                sb.Append("\"typeDefinition\":\"").Append(c.TypeDefinitionId ?? "i=2041").Append("\",");
+                sb.Append("\"typeDefinition\":\"").Append(JsonText(c.TypeDefinitionId ?? "i=2041")).Append("\",");
                 sb.Append("\"attributeId\":").Append((int)c.AttributeId).Append(',');
                 sb.Append("\"browsePath\":[");
                 if (c.BrowsePath != null)
                     for (int j = 0; j < c.BrowsePath.Length; j++)
                     {
                         if (j > 0) sb.Append(',');
-                        sb.Append('"').Append(c.BrowsePath[j]?.Replace("\"", "\\\"") ?? "").Append('"');
+                        sb.Append('"').Append(JsonText(c.BrowsePath[j] ?? "")).Append('"');
                     }
                 sb.Append(']');
                 if (!string.IsNullOrEmpty(c.IndexRange))
-                    sb.Append(",\"indexRange\":\"").Append(c.IndexRange).Append('"');
+                    sb.Append(",\"indexRange\":\"").Append(JsonText(c.IndexRange)).Append('"');
                 sb.Append('}');
             }
             sb.Append(']');
             return sb.ToString();
         }
+
+        /// <summary>JSON 字符串内容的转义 (反斜杠、引号)。</summary>
+        private static string JsonText(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"");
 
         internal void RaiseEvent(EventArrivedEventArgs a)
         {
@@ -285,6 +292,8 @@ namespace FenleVo
                         if (st == StatusCode.Good)
                         {
                             _monitoredItemHandle = newMi;
+                            if (_eventFilterDef is EventFilter f && f.SelectClauses is { Length: > 0 })
+                                TryApplyEventFilterReflect(newMi, f, out _);
                             Session?.Events?.RaiseServerEvent(this, OpcUaEventCategory.SubscriptionRestored,
                                 OpcUaEventSeverity.Info, $"sub={_container.SubscriptionId}",
                                 $"Event MI 已重建: {_eventTargetNodeId} (oldMi={oldMi}→newMi={newMi})",

@@ -22,7 +22,7 @@ public sealed class OpcUaSubscription : IDisposable
     private uint            _maxNotifications;
     private byte            _priority;
     private readonly ConcurrentDictionary<uint, string> _itemsByHandle = new();
-    private readonly List<DLL.OnDataChange> _keepAlive = new();
+    private readonly ConcurrentBag<DLL.OnDataChange> _keepAlive = new();
     private readonly ConcurrentDictionary<uint, MonitoredItemSpec> _miCache = new();
     private uint                          _lifetimeCount     = 1200;
     private uint                          _maxKeepAliveCount = 50;
@@ -114,7 +114,7 @@ public sealed class OpcUaSubscription : IDisposable
     {
         uint mi = Add(nodeId, attr, samplingIntervalMs);
         if (_miCache.TryGetValue(mi, out var spec))
-            _miCache[mi] = spec with { Mode = mode, QueueSize = queueSize, DiscardOldest = discardOldest, FilterDef = filter };
+            _miCache[mi] = spec with { FilterDef = filter };    // mode 与 queue 由 SetMode/ModifyItem 成功后记入
         if (mode != MonitoringMode.Reporting) { try { SetMode(mi, mode); } catch (Exception) { } }
         if (queueSize != 1 || !discardOldest) { try { ModifyItem(mi, samplingIntervalMs, queueSize, discardOldest); } catch (Exception) { } }
         // DataChangeFilter 经反射找到 DLL 的 GarlavexUa_MonitoredItem_SetDataChangeFilter 应用；缓存供重建时还原
@@ -491,6 +491,7 @@ public sealed class OpcUaSubscription : IDisposable
                 if (rc != StatusCode.Good || newHandle == 0)
                     return rc != StatusCode.Good ? rc : StatusCode.Bad;
 
+                try { DLL.GarlavexUa_Subscription_Delete(Handle); } catch { }    // 释放旧句柄
                 Handle = newHandle;
                 SubscriptionId = newHandle & 0x0FFFFFFF;
 
