@@ -332,7 +332,10 @@ namespace FenleVo
 
             var sc = (StatusCode)DLL.GarlavexUa_Session_Create(ref cfg, out uint h);
             if ((uint)sc != 0)
+            {
+                Dispose();    // 释放已分配的 native 字符串与协议栈引用计数
                 throw new OpcUaException("Session_Create failed", sc);
+            }
 
             Handle = h;
             Nodes      = new NodeCollection(this);

@@ -425,6 +425,16 @@ namespace FenleVo
                 // different from an empty array.
                 int len = br.ReadInt32();
                 if (len < 0) return null;
+                // Two or more dimensions: len counts the dimensions, and the elements of all of them
+                // follow without a length of their own (none when a dimension is 0 or less); they are
+                // returned flat.
+                if (f.ValueRank >= 2)
+                {
+                    EnsureAvailable(br, len);
+                    int total = 1;
+                    for (int d = 0; d < len; d++) { int dim = br.ReadInt32(); total = dim <= 0 ? 0 : checked(total * dim); }
+                    len = total;
+                }
                 // This checks the element count against the bytes remaining, which rejects a huge
                 // count before the array is allocated.
                 EnsureAvailable(br, len);
@@ -800,9 +810,9 @@ namespace FenleVo
                 case 23: return BuiltinType.DataValue;   // DataValue
                 case 24: return BuiltinType.Variant;     // Variant
                 case 25: return BuiltinType.DiagnosticInfo;// DiagnosticInfo
-                case 26: return BuiltinType.ByteString;  // Number
-                case 27: return BuiltinType.Int64;       // Integer
-                case 28: return BuiltinType.UInt64;      // UInteger
+                case 26: return BuiltinType.Variant;     // Number (abstract: encoded as a Variant)
+                case 27: return BuiltinType.Variant;     // Integer (abstract)
+                case 28: return BuiltinType.Variant;     // UInteger (abstract)
                 case 29: return BuiltinType.Int32;       // Enumeration
                 case 50: return BuiltinType.Double;      // Decimal
                 default: return null; // 非 built-in → 自定义 structure

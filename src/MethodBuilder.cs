@@ -53,6 +53,7 @@ namespace FenleVo
                             // 按 index 传值依旧可用。
                             int count = 0;
                             try { count = dataValue.Value?.ArrayLength ?? 0; } catch { }
+                            _inputs.Clear();    // 再次加载时替换而非追加
                             if (count > 0)
                             {
                                 for (int i = 0; i < count; i++)
@@ -125,10 +126,10 @@ namespace FenleVo
             }
             finally
             {
-                // 调用后释放每个 Variant
+                // 调用后释放每个由本类创建的 Variant; 调用方自带的 Variant 归调用方
                 foreach (var v in args)
                 {
-                    if (v != null)
+                    if (v != null && !_valuesByIndex.ContainsValue(v) && !_valuesByName.ContainsValue(v))
                     {
                         try { v.Dispose(); } catch { }
                     }

@@ -165,7 +165,7 @@ public sealed class Variant : IDisposable
         {
             for (int i = 0; i < count; i++)
             {
-                ptrs[i] = string.IsNullOrEmpty(values![i]) ? IntPtr.Zero
+                ptrs[i] = values![i] == null ? IntPtr.Zero
                          : Marshal.StringToCoTaskMemUTF8(values[i]);
                 Marshal.WriteIntPtr(buf, i * IntPtr.Size, ptrs[i]);
             }
