@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 
 namespace FenleVo
 {
@@ -369,12 +368,7 @@ namespace FenleVo
         private static Variant BuildByteStringVariant(byte[] data)
         {
             var v = new Variant();
-            if (data == null || data.Length == 0)
-            {
-                v.ByteString = Array.Empty<byte>();
-                return v;
-            }
-            v.ByteString = data;
+            v.ByteString = data ?? Array.Empty<byte>();
             return v;
         }
 

@@ -56,10 +56,7 @@ namespace FenleVo
         private static Variant BuildEventIdVariant(byte[] eventId)
         {
             var v = new Variant();
-            if (eventId == null || eventId.Length == 0)
-                v.ByteString = Array.Empty<byte>();
-            else
-                v.ByteString = eventId;
+            v.ByteString = eventId ?? Array.Empty<byte>();
             return v;
         }
 

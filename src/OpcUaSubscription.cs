@@ -18,7 +18,6 @@ public sealed class OpcUaSubscription : IDisposable
     public double PublishingIntervalMs { get; private set; }
     public uint   SubscriptionId       { get; private set; }
 
-    private readonly double _publishingIntervalMs;
     private uint            _maxNotifications;
     private byte            _priority;
     private readonly ConcurrentDictionary<uint, string> _itemsByHandle = new();
@@ -32,7 +31,6 @@ public sealed class OpcUaSubscription : IDisposable
     internal OpcUaSubscription(GarlavexOpcUa session, double publishingIntervalMs)
     {
         Session = session;
-        _publishingIntervalMs = publishingIntervalMs;
         var cfg = new DLL.SubscriptionConfig();
         DLL.GarlavexUa_SubscriptionConfig_Init(ref cfg);
         cfg.publishing_interval_ms = publishingIntervalMs;
