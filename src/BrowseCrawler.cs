@@ -9,7 +9,7 @@
 namespace FenleVo;
 
 /// <summary>
-/// W97: 自研 BFS browse crawler — 只用裸 Browse,不依赖 server 端的高级能力。
+/// 自研 BFS browse crawler — 只用裸 Browse,不依赖 server 端的高级能力。
 ///
 /// <para>场景:OPC UA 客户端要构建 UI tree 视图时,在一个 Task 内顺序 BFS 遍历地址空间,可 cancel。</para>
 ///

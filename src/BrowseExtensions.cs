@@ -18,7 +18,7 @@ namespace FenleVo;
 /// </summary>
 public static class BrowseExtensions
 {
-    // W-W: BrowseWithFilter 改走 native stack (GarlavexUa_Session_BrowseWithFilter) ── 服务端侧 NodeClass /
+    // BrowseWithFilter 改走 native stack (GarlavexUa_Session_BrowseWithFilter) ── 服务端侧 NodeClass /
     // ReferenceType 过滤, 不再客户端 filter。
     // 入口缺失时 MethodInfo 为 null, 静默回退到客户端过滤的 Browse。
     private static readonly System.Reflection.MethodInfo? s_dllBrowseWithFilter = TryFindDllMethod("GarlavexUa_Session_BrowseWithFilter");
@@ -65,7 +65,7 @@ public static class BrowseExtensions
         return accum;
     }
 
-    /// <summary>W-W: server 侧 NodeClass / ReferenceType 过滤 (native stack 实现, 入口缺失或调用失败时退化为客户端过滤)。</summary>
+    /// <summary>server 侧 NodeClass / ReferenceType 过滤 (native stack 实现, 入口缺失或调用失败时退化为客户端过滤)。</summary>
     public static IReadOnlyList<OpcUaReference> BrowseFiltered(
         this GarlavexOpcUa session,
         string nid,
@@ -78,7 +78,7 @@ public static class BrowseExtensions
         if (session is null) throw new ArgumentNullException(nameof(session));
         if (nid is null) throw new ArgumentNullException(nameof(nid));
 
-        // M13.2: 优先反射调 stack method GarlavexUa_Session_BrowseWithFilter（入口缺失时为 null）
+        // 优先反射调 stack method GarlavexUa_Session_BrowseWithFilter（入口缺失时为 null）
         if (s_dllBrowseWithFilter is not null)
         {
             try

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 namespace FenleVo;
 
 /// <summary>
-/// W97 OPC UA 异常类型 — 组合 StatusCode + 人类可读名 + 上下文 msg。
+/// OPC UA 异常类型 — 组合 StatusCode + 人类可读名 + 上下文 msg。
 /// 消息中含 0xXXXXXXXX 形式的 status code 数值。
 /// </summary>
 public sealed class OpcUaException : Exception
@@ -58,7 +58,7 @@ public sealed class TranslateResult
     public override string ToString() => NodeId is null ? $"<failed: {Status}>" : $"{NodeId} [{Status}]";
 }
 
-/// <summary>W71.2 兼容性补齐:GetEndpoints 的 user token policy 单项。</summary>
+/// <summary>GetEndpoints 的 user token policy 单项。</summary>
 public sealed class UserTokenPolicy
 {
     public string? PolicyId { get; init; }
@@ -66,7 +66,7 @@ public sealed class UserTokenPolicy
     public override string ToString() => $"{TokenType}:{PolicyId}";
 }
 
-/// <summary>W71.2 兼容性补齐:GetEndpoints 单条 endpoint。</summary>
+/// <summary>GetEndpoints 单条 endpoint。</summary>
 public sealed class EndpointDescription
 {
     public string? EndpointUrl { get; init; }
@@ -84,7 +84,7 @@ public sealed class EndpointDescription
     public override string ToString() => $"{EndpointUrl}  [{SecurityMode}]  {SecurityPolicyUri}";
 }
 
-/// <summary>W71.2 兼容性补齐:FindServers 单条 server。</summary>
+/// <summary>FindServers 单条 server。</summary>
 public sealed class ApplicationDescription
 {
     public string? ApplicationUri { get; init; }
@@ -98,7 +98,7 @@ public sealed class ApplicationDescription
 }
 
 /// <summary>
-/// W71.2 兼容性补齐工具:对指定 OPC UA Discovery 服务端发起 GetEndpoints / FindServers,
+/// 工具:对指定 OPC UA Discovery 服务端发起 GetEndpoints / FindServers,
 /// 不需创建 Session。典型用法:
 /// <code>
 /// var endpoints = OpcUaDiscovery.GetEndpoints("opc.tcp://192.168.1.100:4840");

@@ -1,7 +1,7 @@
 
 namespace GarlavexOpcUa.Tests;
 
-/// <summary>232.1 / 233.3: Subscription Modify 对象与等值契约。</summary>
+/// <summary>Subscription Modify 对象与等值契约。</summary>
 public sealed class SubscriptionModifyRequestRecordTests
 {
     [Fact]
@@ -73,7 +73,7 @@ public sealed class SubscriptionModifyRequestRecordTests
     }
 }
 
-/// <summary>232.3/4: Republish 与多 MI ModifyMonitoredItems 的成功路径。</summary>
+/// <summary>Republish 与多 MI ModifyMonitoredItems 的成功路径。</summary>
 public sealed class SubscriptionModify_SqliteBackedTests
 {
     private const string Endpoint = "opc.tcp://127.0.0.1:48500";
