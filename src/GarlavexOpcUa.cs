@@ -320,7 +320,7 @@ namespace FenleVo
                 _pwdPtr           = Marshal.StringToCoTaskMemUTF8(password ?? "");
                 cfg.username      = _userPtr;
                 cfg.password      = _pwdPtr;
-                cfg.user_token_type = 1; // username/password
+                cfg.user_token_type = (int)UserTokenType.Username;
             }
 
             cfg.session_timeout_ms   = sessionTimeoutMs;
@@ -328,7 +328,7 @@ namespace FenleVo
             cfg.connect_timeout_ms   = connectTimeoutMs;
 
             var sc = (StatusCode)DLL.GarlavexUa_Session_Create(ref cfg, out uint h);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 Dispose();    // 释放已分配的 native 字符串与协议栈引用计数
                 throw new OpcUaException("Session_Create failed", sc);
@@ -376,7 +376,7 @@ namespace FenleVo
         public void Connect()
         {
             var sc = (StatusCode)DLL.GarlavexUa_Session_Connect(Handle);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
                 throw new OpcUaException("Connect failed", sc);
             AutoPublish = true;  // 自动开启发布线程
             StartKeepAlive();
@@ -489,11 +489,11 @@ namespace FenleVo
             return RetryOnSessionFault(() =>
             {
                 var sc = (StatusCode)DLL.GarlavexUa_Session_WriteNode(Handle, nodeId, (int)attribute, value.Handle);
-                var sev = (uint)sc == 0 ? OpcUaEventSeverity.Info : OpcUaEventSeverity.Warn;
+                var sev = sc == StatusCode.Good ? OpcUaEventSeverity.Info : OpcUaEventSeverity.Warn;
                 Events.RaiseServerEvent(this, OpcUaEventCategory.Write, sev, nodeId, $"write {attribute}", sc);
-                if ((uint)sc != 0 && IsSessionFault(sc))
+                if (sc != StatusCode.Good && IsSessionFault(sc))
                     throw new OpcUaException($"Write '{nodeId}' failed", sc);
-                if ((uint)sc != 0) PushClassifiedError(nodeId, $"write {attribute}", sc);
+                if (sc != StatusCode.Good) PushClassifiedError(nodeId, $"write {attribute}", sc);
                 return sc;
             });
         }
@@ -508,7 +508,7 @@ namespace FenleVo
         private IReadOnlyList<OpcUaReference> BrowseCore(string nodeId, NodeClass filter)
         {
             var sc = (StatusCode)DLL.GarlavexUa_Session_BrowseNode(Handle, nodeId, (int)filter, out IntPtr resultPtr);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 Events.RaiseServerEvent(this, OpcUaEventCategory.Browse,
                     OpcUaEventSeverity.Warn, nodeId, "browse failed", sc);
@@ -558,7 +558,7 @@ namespace FenleVo
 
                 var rpc = (StatusCode)DLL.GarlavexUa_Session_BrowseNodes(
                     Handle, idArr, (uint)n, (int)filter, outArr);
-                if ((uint)rpc != 0)
+                if (rpc != StatusCode.Good)
                     throw new OpcUaException("BrowseMany failed", rpc);
 
                 var result = new List<IReadOnlyList<OpcUaReference>>(n);
@@ -671,7 +671,7 @@ namespace FenleVo
                     Marshal.WriteIntPtr(outArr, i * IntPtr.Size, IntPtr.Zero);
 
                 var sc = (StatusCode)DLL.GarlavexUa_Session_ReadNodes(Handle, idArr, attrArr, (uint)n, outArr);
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                     throw new OpcUaException("ReadMany failed", sc);
 
                 var list = new List<DataValue>(n);
@@ -746,7 +746,7 @@ namespace FenleVo
 
             var sc = (StatusCode)DLL.GarlavexUa_Subscription_AddEventItem(
                 container.Handle, target, cb, IntPtr.Zero, out uint miHandle);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 if (ownsContainer)
                 {
@@ -780,7 +780,7 @@ namespace FenleVo
                 Handle, nodeId, startTs, endTs, maxValues, 0,
                 out IntPtr arrPtr, out uint count);
 
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 Events.RaiseServerEvent(this, OpcUaEventCategory.HistoryRead,
                     OpcUaEventSeverity.Warn, nodeId, "history read failed", sc);
@@ -861,7 +861,7 @@ namespace FenleVo
                     inputArr, (uint)inputCount,
                     outPtrs, out uint actualOut, out uint methodSc);
 
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                 {
                     Events.RaiseServerEvent(this, OpcUaEventCategory.Call,
                         OpcUaEventSeverity.Error, methodNodeId, "call transport failed", sc);
@@ -937,7 +937,7 @@ namespace FenleVo
         public uint Cancel(uint requestHandle)
         {
             var sc = (StatusCode)DLL.GarlavexUa_Session_Cancel(Handle, requestHandle, out uint cancelCount);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
                 throw new OpcUaException("Cancel failed", sc);
             return cancelCount;
         }
@@ -965,7 +965,7 @@ namespace FenleVo
 
                 var sc = (StatusCode)DLL.GarlavexUa_Session_TransferSubscriptions(
                     Handle, idsBuf, (uint)n, sendInitialValues ? 1 : 0, outBuf);
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                     throw new OpcUaException("TransferSubscriptions failed", sc);
 
                 var results = new List<StatusCode>(n);
@@ -1004,7 +1004,7 @@ namespace FenleVo
                     cpPtr, cpLen,
                     out IntPtr resultPtr);
 
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                 {
                     Events.RaiseServerEvent(this, OpcUaEventCategory.Browse,
                         OpcUaEventSeverity.Warn, null, "BrowseNext failed", sc);
@@ -1044,7 +1044,7 @@ namespace FenleVo
         {
             var sc = (StatusCode)DLL.GarlavexUa_Session_BrowseNode(
                 Handle, nodeId, (int)filter, out IntPtr resultPtr);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 Events.RaiseServerEvent(this, OpcUaEventCategory.Browse,
                     OpcUaEventSeverity.Warn, nodeId, "BrowseWithPaging failed", sc);
@@ -1138,7 +1138,7 @@ namespace FenleVo
 
                 var sc = (StatusCode)DLL.GarlavexUa_Session_TranslateBrowsePaths(
                     Handle, startBuf, pathBuf, (uint)n, out IntPtr arr, outStatus);
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                 {
                     Events.RaiseServerEvent(this, OpcUaEventCategory.Browse,
                         OpcUaEventSeverity.Warn, null, "TranslateBrowsePaths failed", sc);
@@ -1212,7 +1212,7 @@ namespace FenleVo
 
                 var sc = (StatusCode)DLL.GarlavexUa_Session_RegisterNodes(
                     Handle, nodeIdsBuf, (uint)n, out IntPtr registeredPtrs);
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                     throw new OpcUaException("RegisterNodes failed", sc);
 
                 var registered = new List<string>(n);
@@ -1382,14 +1382,14 @@ namespace FenleVo
         {
             try { DLL.GarlavexUa_Session_Disconnect(Handle); } catch { }
             var sc = (StatusCode)DLL.GarlavexUa_Session_Connect(Handle);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
                 throw new OpcUaException("Reconnect failed", sc);
         }
 
         /// <summary>按错误类别派发服务器事件。</summary>
         private void PushClassifiedError(string nodeId, string opName, StatusCode sc)
         {
-            if ((uint)sc == 0) return;
+            if (sc == StatusCode.Good) return;
             if (IsNodeRemoved(sc))
             {
                 Events.RaiseServerEvent(this, OpcUaEventCategory.NodeRemoved, OpcUaEventSeverity.Warn,
@@ -1467,7 +1467,7 @@ namespace FenleVo
             var sc = (StatusCode)DLL.GarlavexUa_Session_HistoryReadModified(
                 Handle, nodeId, s, e, maxValues, returnBounds ? 1 : 0,
                 out IntPtr arr, out uint cnt);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 Events.RaiseServerEvent(this, OpcUaEventCategory.HistoryRead,
                     OpcUaEventSeverity.Warn, nodeId, "HistoryReadModified failed", sc);
@@ -1498,7 +1498,7 @@ namespace FenleVo
                 var sc = (StatusCode)DLL.GarlavexUa_Session_HistoryReadAtTime(
                     Handle, nodeId, tsBuf, (uint)n, useSimpleBounds ? 1 : 0,
                     out IntPtr arr, out uint cnt);
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                 {
                     Events.RaiseServerEvent(this, OpcUaEventCategory.HistoryRead,
                         OpcUaEventSeverity.Warn, nodeId, "HistoryReadAtTime failed", sc);
@@ -1534,7 +1534,7 @@ namespace FenleVo
             var sc = (StatusCode)DLL.GarlavexUa_Session_HistoryReadProcessed(
                 Handle, nodeId, s, e, intervalMs, aggregateNodeId,
                 out IntPtr arr, out uint cnt);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 Events.RaiseServerEvent(this, OpcUaEventCategory.HistoryRead,
                     OpcUaEventSeverity.Warn, nodeId, $"HistoryReadProcessed[{aggregateNodeId}] failed", sc);
@@ -1558,7 +1558,7 @@ namespace FenleVo
 
             var sc = (StatusCode)DLL.GarlavexUa_Session_HistoryReadEvents(
                 Handle, nodeId, s, e, maxEvents, out IntPtr arr, out uint cnt);
-            if ((uint)sc != 0)
+            if (sc != StatusCode.Good)
             {
                 Events.RaiseServerEvent(this, OpcUaEventCategory.HistoryRead,
                     OpcUaEventSeverity.Warn, nodeId, "HistoryReadEvents failed", sc);
@@ -1621,7 +1621,7 @@ namespace FenleVo
 
                 var sc = (StatusCode)DLL.GarlavexUa_Session_HistoryUpdateData(
                     Handle, nodeId, (int)updateType, valPtrs, (uint)n, scOut);
-                if ((uint)sc != 0)
+                if (sc != StatusCode.Good)
                 {
                     Events.RaiseServerEvent(this, OpcUaEventCategory.HistoryRead,
                         OpcUaEventSeverity.Warn, nodeId, $"HistoryUpdate[{updateType}] failed", sc);
@@ -1656,7 +1656,7 @@ namespace FenleVo
             long e = end.ToFileTimeUtc();
             var sc = (StatusCode)DLL.GarlavexUa_Session_HistoryDeleteRange(
                 Handle, nodeId, s, e, deleteModifiedToo ? 1 : 0);
-            var sev = (uint)sc == 0 ? OpcUaEventSeverity.Info : OpcUaEventSeverity.Warn;
+            var sev = sc == StatusCode.Good ? OpcUaEventSeverity.Info : OpcUaEventSeverity.Warn;
             Events.RaiseServerEvent(this, OpcUaEventCategory.HistoryRead, sev, nodeId,
                 $"HistoryDeleteRange (modified={deleteModifiedToo})", sc);
             return sc;

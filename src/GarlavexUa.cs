@@ -150,12 +150,6 @@ namespace FenleVo
             = new Dictionary<string, StructDefinition>(StringComparer.Ordinal);
 
         /// <summary>
-        /// Cast to AttributeId when reading a data type node, so the server returns its definition
-        /// instead of its value.
-        /// </summary>
-        private const int ATTR_DATA_TYPE_DEFINITION = 23;   // OPC UA AttributeId
-
-        /// <summary>
         /// Reserved keys start with an underscore, which keeps them apart from field names and
         /// makes MapToObject skip them.
         /// </summary>
@@ -264,7 +258,7 @@ namespace FenleVo
             DataValue dv = null;
             try
             {
-                dv = _ua.Read(dataTypeNodeId, (AttributeId)ATTR_DATA_TYPE_DEFINITION);
+                dv = _ua.Read(dataTypeNodeId, AttributeId.DataTypeDefinition);
                 // A bad status is not cached, so the same id is tried against the server again on
                 // the next call.
                 if (dv == null || !dv.IsGood) return null;

@@ -39,7 +39,7 @@ public sealed class OpcUaSubscription : IDisposable
         _maxNotifications  = cfg.max_notifications;
         _priority          = cfg.priority;
         var rc = (StatusCode)DLL.GarlavexUa_Subscription_Create(session.Handle, ref cfg, out var sub);
-        if (rc != 0) throw new OpcUaException("Subscription_Create failed", rc);
+        if (rc != StatusCode.Good) throw new OpcUaException("Subscription_Create failed", rc);
         Handle = sub;
         PublishingIntervalMs = publishingIntervalMs;
         SubscriptionId       = sub & 0x0FFFFFFF;
@@ -96,7 +96,7 @@ public sealed class OpcUaSubscription : IDisposable
         _keepAlive.Add(cb);
         var rc = (StatusCode)DLL.GarlavexUa_Subscription_AddNode(
             Handle, nodeIdString, (int)attribute, samplingIntervalMs, cb, IntPtr.Zero, out var mi);
-        if (rc != 0) throw new OpcUaException($"Add '{nodeIdString}' failed", rc);
+        if (rc != StatusCode.Good) throw new OpcUaException($"Add '{nodeIdString}' failed", rc);
         miRef[0] = mi;
         _itemsByHandle[mi] = nodeIdString;
         _miCache[mi] = new MonitoredItemSpec(mi, nodeIdString, attribute, MonitoringMode.Reporting,
@@ -194,7 +194,7 @@ public sealed class OpcUaSubscription : IDisposable
             _keepAlive.Add(cb);
             var rc = (StatusCode)DLL.GarlavexUa_Subscription_AddNodes(
                 Handle, nodesArr, attrArr, (uint)n, cb, mIs, sts);
-            if (rc != 0) throw new OpcUaException("AddMany failed", rc);
+            if (rc != StatusCode.Good) throw new OpcUaException("AddMany failed", rc);
             for (int i = 0; i < n; i++) {
                 uint mi = (uint)Marshal.ReadInt32(mIs, i * 4);
                 uint st = (uint)Marshal.ReadInt32(sts, i * 4);
@@ -558,10 +558,10 @@ public sealed class OpcUaSubscription : IDisposable
             catch (System.DllNotFoundException)
             { throw new NotImplementedException("TransferSubscriptions"); }
             if (rc != StatusCode.Good) return rc;
-            int st = Marshal.ReadInt32(subStat, 0);
-            if (st == unchecked((int)0x8F000006))
+            var st = (StatusCode)(uint)Marshal.ReadInt32(subStat, 0);
+            if (st == StatusCode.GarlavexNotImplemented)
                 throw new NotImplementedException("TransferSubscriptions");
-            return (StatusCode)(uint)st;
+            return st;
         }
         finally
         {
