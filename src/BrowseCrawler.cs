@@ -103,8 +103,7 @@ public sealed class BrowseCrawler
 
                 // Add returns false for an id already seen, so a node reachable by several
                 // references is recorded once, under the first parent that reached it.
-                bool isNew = visited.Add(r.NodeId);
-                if (!isNew) continue;
+                if (!visited.Add(r.NodeId)) continue;
 
                 // Nodes rejected here are still enqueued below so their children can match; such
                 // children then appear in ChildrenByParent under a parent id that is absent from

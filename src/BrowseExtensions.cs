@@ -21,7 +21,7 @@ public static class BrowseExtensions
     // BrowseWithFilter 改走 native stack (GarlavexUa_Session_BrowseWithFilter) ── 服务端侧 NodeClass /
     // ReferenceType 过滤, 不再客户端 filter。
     // 入口缺失时 MethodInfo 为 null, 静默回退到客户端过滤的 Browse。
-    private static readonly System.Reflection.MethodInfo? s_dllBrowseWithFilter = TryFindDllMethod("GarlavexUa_Session_BrowseWithFilter");
+    private static readonly MethodInfo? s_dllBrowseWithFilter = TryFindDllMethod("GarlavexUa_Session_BrowseWithFilter");
     /// <summary>
     /// Returns null instead of throwing when the type or method cannot be found, and a null result
     /// is what selects the fallback path.
@@ -96,8 +96,7 @@ public static class BrowseExtensions
                     {
                         try
                         {
-                            var refs = ExtractReferences(ptr);
-                            return refs;
+                            return ExtractReferences(ptr);
                         }
                         finally
                         {

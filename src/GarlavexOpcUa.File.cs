@@ -117,7 +117,7 @@ namespace FenleVo
         /// </summary>
         public (StatusCode status, byte[] data) Read(int length)
         {
-            if (!_isOpen) return (((StatusCode)SC_BadInvalidArgument), Array.Empty<byte>());
+            if (!_isOpen) return ((StatusCode)SC_BadInvalidArgument, Array.Empty<byte>());
             if (length <= 0) return (StatusCode.Good, Array.Empty<byte>());
             EnsureMethodsResolved();
 
@@ -129,9 +129,7 @@ namespace FenleVo
                 outs = _ua.Call(_fileNodeId, _nidRead!, new[] { arg0, arg1 });
                 if (outs == null || outs.Count == 0) return (StatusCode.Good, Array.Empty<byte>());
 
-                var v = outs[0];
-                var bytes = ExtractByteString(v);
-                return (StatusCode.Good, bytes ?? Array.Empty<byte>());
+                return (StatusCode.Good, ExtractByteString(outs[0]));
             }
             catch (OpcUaException ex) { return (ex.StatusCode, Array.Empty<byte>()); }
             catch { return ((StatusCode)SC_BadInternalError, Array.Empty<byte>()); }
@@ -316,12 +314,11 @@ namespace FenleVo
                 var resolved = _ua.Resolve(_fileNodeId, browseName);
                 if (resolved == null) return 0;
 
-                var dv = _ua.Read(resolved.NodeId, AttributeId.Value);
-                using var _ = dv;
+                using var dv = _ua.Read(resolved.NodeId, AttributeId.Value);
                 if (!dv.IsGood) return 0;
                 var v = dv.Value;
                 if (v.AsInt64 is { } i64) return (ulong)i64;
-                if (v.AsUInt32 is { } u32) return (uint)u32;
+                if (v.AsUInt32 is { } u32) return u32;
                 if (v.AsInt32 is { } i32) return (ulong)i32;
                 if (v.AsDouble is { } dbl) return (ulong)dbl;
                 return 0;
@@ -336,8 +333,7 @@ namespace FenleVo
                 var resolved = _ua.Resolve(_fileNodeId, browseName);
                 if (resolved == null) return 0;
 
-                var dv = _ua.Read(resolved.NodeId, AttributeId.Value);
-                using var _ = dv;
+                using var dv = _ua.Read(resolved.NodeId, AttributeId.Value);
                 if (!dv.IsGood) return 0;
                 var v = dv.Value;
                 if (v.AsUInt32 is { } u32) return u32;
@@ -354,8 +350,7 @@ namespace FenleVo
                 var resolved = _ua.Resolve(_fileNodeId, browseName);
                 if (resolved == null) return false;
 
-                var dv = _ua.Read(resolved.NodeId, AttributeId.Value);
-                using var _ = dv;
+                using var dv = _ua.Read(resolved.NodeId, AttributeId.Value);
                 if (!dv.IsGood) return false;
                 return dv.Value.AsBoolean ?? false;
             }

@@ -732,7 +732,7 @@ namespace FenleVo
                         Severity = ua.severity,
                         Message  = ua.message != IntPtr.Zero ? Marshal.PtrToStringUTF8(ua.message) : null,
                         SourceName = ua.source_name != IntPtr.Zero ? Marshal.PtrToStringUTF8(ua.source_name) : null,
-                        Time = ua.time > 0 ? DateTime.FromFileTimeUtc(ua.time) : (DateTime?)null,
+                        Time = ua.time > 0 ? DateTime.FromFileTimeUtc(ua.time) : null,
                         EventType = ua.event_type != IntPtr.Zero ? Marshal.PtrToStringUTF8(ua.event_type) : null
                     };
                     sub.RaiseEvent(args);
@@ -794,7 +794,7 @@ namespace FenleVo
             {
                 for (uint i = 0; i < count; i++)
                 {
-                    IntPtr dv = arrPtr != IntPtr.Zero ? Marshal.ReadIntPtr(arrPtr, (int)((ulong)i * (ulong)IntPtr.Size)) : IntPtr.Zero;
+                    IntPtr dv = arrPtr != IntPtr.Zero ? Marshal.ReadIntPtr(arrPtr, (int)i * IntPtr.Size) : IntPtr.Zero;
                     if (dv != IntPtr.Zero)
                         list.Add(new DataValue(dv, ownsHandle: true));
                 }
@@ -1008,7 +1008,7 @@ namespace FenleVo
                 {
                     Events.RaiseServerEvent(this, OpcUaEventCategory.Browse,
                         OpcUaEventSeverity.Warn, null, "BrowseNext failed", sc);
-                    throw new OpcUaException($"BrowseNext failed", sc);
+                    throw new OpcUaException("BrowseNext failed", sc);
                 }
 
                 if (resultPtr == IntPtr.Zero)
@@ -1573,7 +1573,7 @@ namespace FenleVo
                 if (arr == IntPtr.Zero || cnt == 0) return list;
                 for (uint i = 0; i < cnt; i++)
                 {
-                    IntPtr dv = Marshal.ReadIntPtr(arr, (int)((ulong)i * (ulong)IntPtr.Size));
+                    IntPtr dv = Marshal.ReadIntPtr(arr, (int)i * IntPtr.Size);
                     if (dv == IntPtr.Zero) continue;
                     var events = Marshal.PtrToStructure<DLL.GarlavexUaEvent>(dv);
                     list.Add(new HistoryEventArgs
@@ -1581,7 +1581,7 @@ namespace FenleVo
                         Severity = events.severity,
                         Message = events.message != IntPtr.Zero ? Marshal.PtrToStringUTF8(events.message) : null,
                         SourceName = events.source_name != IntPtr.Zero ? Marshal.PtrToStringUTF8(events.source_name) : null,
-                        Time = events.time > 0 ? DateTime.FromFileTimeUtc(events.time) : (DateTime?)null,
+                        Time = events.time > 0 ? DateTime.FromFileTimeUtc(events.time) : null,
                         EventType = events.event_type != IntPtr.Zero ? Marshal.PtrToStringUTF8(events.event_type) : null
                     });
                 }
@@ -1632,10 +1632,7 @@ namespace FenleVo
 
                 var result = new List<StatusCode>(n);
                 for (int i = 0; i < n; i++)
-                {
-                    var s = (StatusCode)(uint)Marshal.ReadInt32(scOut, i * 4);
-                    result.Add(s);
-                }
+                    result.Add((StatusCode)(uint)Marshal.ReadInt32(scOut, i * 4));
                 return result;
             }
             finally
@@ -1682,7 +1679,7 @@ namespace FenleVo
                 if (arrPtr == IntPtr.Zero || count == 0) return list;
                 for (uint i = 0; i < count; i++)
                 {
-                    IntPtr dv = Marshal.ReadIntPtr(arrPtr, (int)((ulong)i * (ulong)IntPtr.Size));
+                    IntPtr dv = Marshal.ReadIntPtr(arrPtr, (int)i * IntPtr.Size);
                     if (dv != IntPtr.Zero)
                         list.Add(new DataValue(dv, ownsHandle: true));
                 }

@@ -10,10 +10,8 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
-using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Security.Cryptography.X509Certificates;
 
 namespace FenleVo
 {
@@ -121,7 +119,7 @@ namespace FenleVo
     {
         public string Name { get; set; }
         public string Description { get; set; }
-        public String DataType { get; set; }       // DataType NodeId（内置类型或自定义类型）
+        public string DataType { get; set; }       // DataType NodeId（内置类型或自定义类型）
         /// <summary>
         /// ReadField treats 0 and any value of 1 or more as a length-prefixed array; every negative
         /// rank is read as a scalar.
@@ -771,10 +769,9 @@ namespace FenleVo
 
             if (!s.StartsWith("i=", StringComparison.Ordinal)) return null;
 
-            int idNum;
             // Ids that fail to parse as Int32 (empty or non-numeric) return null rather than
             // throwing.
-            if (!int.TryParse(s.Substring(2), out idNum)) return null;
+            if (!int.TryParse(s.Substring(2), out int idNum)) return null;
 
             // OPC UA namespace 0 DataType NodeId → BuiltinType
             switch (idNum)

@@ -36,13 +36,9 @@ namespace FenleVo
 
             cancellationToken.ThrowIfCancellationRequested();
 
-            var task = System.Threading.Tasks.Task.Run(
+            var (status, values) = await Task.Run(
                 () => ua.ReadHistorySafe(nodeId, startUtc, endUtc, batchSize),
-                cancellationToken);
-
-            StatusCode status;
-            System.Collections.Generic.IReadOnlyList<DataValue>? values;
-            (status, values) = await task.ConfigureAwait(false);
+                cancellationToken).ConfigureAwait(false);
             if (status != StatusCode.Good || values == null)
                 yield break;
 

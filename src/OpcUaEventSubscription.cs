@@ -263,10 +263,10 @@ namespace FenleVo
 
         /// <summary>容器 sub 被重建(旧 MI 已随旧 sub 失效)后调用,
         /// 在容器的新句柄上重新注册 Event MonitoredItem; 旧 id 不在新句柄上删除。</summary>
-        internal async System.Threading.Tasks.Task<StatusCode> RecreateAsync()
+        internal async Task<StatusCode> RecreateAsync()
         {
             // 使用 Task.Run 避免阻塞当前线程
-            return await System.Threading.Tasks.Task.Run(() =>
+            return await Task.Run(() =>
             {
                 lock (_recreateLock)
                 {
@@ -288,7 +288,7 @@ namespace FenleVo
                     try
                     {
                         StatusCode st = (StatusCode)DLL.GarlavexUa_Subscription_AddEventItem(
-                            _container.Handle, _eventTargetNodeId, _keepAlive, System.IntPtr.Zero, out uint newMi);
+                            _container.Handle, _eventTargetNodeId, _keepAlive, IntPtr.Zero, out uint newMi);
                         if (st == StatusCode.Good)
                         {
                             _monitoredItemHandle = newMi;

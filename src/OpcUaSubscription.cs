@@ -140,9 +140,9 @@ public sealed class OpcUaSubscription : IDisposable
                 var ps = m.GetParameters();
                 object[]? args = null;
                 if (ps.Length == 5)
-                    args = new object[] { (uint)Handle, mi, (int)filter.Trigger, (int)filter.DeadbandType, filter.DeadbandValue };
+                    args = new object[] { Handle, mi, (int)filter.Trigger, (int)filter.DeadbandType, filter.DeadbandValue };
                 else if (ps.Length == 4)
-                    args = new object[] { (uint)Handle, mi, (int)filter.DeadbandType, filter.DeadbandValue };
+                    args = new object[] { Handle, mi, (int)filter.DeadbandType, filter.DeadbandValue };
                 else { detail = $"{name} 参数个数={ps.Length} 不匹配预期"; continue; }
                 try
                 {
@@ -364,7 +364,7 @@ public sealed class OpcUaSubscription : IDisposable
                     mi_handle         = src.MonitoredItemHandle,
                     sampling_interval_ms = src.SamplingIntervalMs,
                     queue_size        = src.QueueSize,
-                    discard_oldest    = src.DiscardOldest ? (byte)1 : (byte)0
+                    discard_oldest    = src.DiscardOldest ? 1 : 0
                 };
                 Marshal.StructureToPtr(native, IntPtr.Add(reqPtr, i * structSize), fDeleteOld: false);
                 Marshal.WriteInt32(stPtr,   i * 4, 0);
@@ -553,9 +553,9 @@ public sealed class OpcUaSubscription : IDisposable
                 rc = (StatusCode)DLL.GarlavexUa_Session_TransferSubscriptions(
                     Session.Handle, subArr, 1, 1, subStat);
             }
-            catch (System.EntryPointNotFoundException)
+            catch (EntryPointNotFoundException)
             { throw new NotImplementedException("TransferSubscriptions"); }
-            catch (System.DllNotFoundException)
+            catch (DllNotFoundException)
             { throw new NotImplementedException("TransferSubscriptions"); }
             if (rc != StatusCode.Good) return rc;
             var st = (StatusCode)(uint)Marshal.ReadInt32(subStat, 0);

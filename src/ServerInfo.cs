@@ -46,9 +46,9 @@ namespace FenleVo
         /// <summary>
         /// Holds default(DateTime) when its read fails, and the same goes for CurrentTime.
         /// </summary>
-        public System.DateTime StartTime { get; init; }
+        public DateTime StartTime { get; init; }
         /// <summary>服务器当前 UTC 时间. 设备端时钟和 .NET 端时钟不一致时 CurrentTime ≠ DateTime.UtcNow</summary>
-        public System.DateTime CurrentTime { get; init; }
+        public DateTime CurrentTime { get; init; }
         /// <summary>
         /// Unknown when the read fails or the raw value is outside 0..6.
         /// </summary>
@@ -140,7 +140,7 @@ namespace FenleVo
 
         // ---- 私有工具 (静默读取, 任何异常退到默认值) ----
 
-        private static System.DateTime TryReadDateTime(GarlavexOpcUa ua, string nodeId)
+        private static DateTime TryReadDateTime(GarlavexOpcUa ua, string nodeId)
         {
             // The using disposes the read result on every path. A null result, a non-good result
             // or a null AsDateTime all give default.

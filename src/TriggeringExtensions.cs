@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using FenleVo;
 
 namespace FenleVo;
 
@@ -135,10 +134,7 @@ public static class TriggeringExtensions
             }
 
             for (int i = 0; i < n; i++)
-            {
-                var rv = unchecked((uint)Marshal.ReadInt32(resultsPtr + i * 4));
-                results.Add((StatusCode)rv);
-            }
+                results.Add((StatusCode)unchecked((uint)Marshal.ReadInt32(resultsPtr + i * 4)));
             return results;
         }
         finally
@@ -152,7 +148,6 @@ public static class TriggeringExtensions
     {
         if (src == null) return Array.Empty<uint>();
         if (src is uint[] arr) return arr;
-        var list = new List<uint>(src);
-        return list.ToArray();
+        return src.ToArray();
     }
 }

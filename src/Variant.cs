@@ -91,9 +91,7 @@ public sealed class Variant : IDisposable
         get
         {
             if (DataType != BuiltinType.QualifiedName) return null;
-            ushort ns;
-            IntPtr namePtr;
-            if (DLL.GarlavexUa_Variant_GetQualifiedName(Handle, out ns, out namePtr) == 0) return null;
+            if (DLL.GarlavexUa_Variant_GetQualifiedName(Handle, out ushort ns, out IntPtr namePtr) == 0) return null;
             string? name = namePtr != IntPtr.Zero ? Marshal.PtrToStringUTF8(namePtr) : null;
             return new QualifiedName(ns, name);
         }
@@ -113,8 +111,7 @@ public sealed class Variant : IDisposable
         get
         {
             if (DataType != BuiltinType.LocalizedText) return null;
-            IntPtr l, t;
-            if (DLL.GarlavexUa_Variant_GetLocalizedText(Handle, out l, out t) == 0) return null;
+            if (DLL.GarlavexUa_Variant_GetLocalizedText(Handle, out IntPtr l, out IntPtr t) == 0) return null;
             return new LocalizedText(l != IntPtr.Zero ? Marshal.PtrToStringUTF8(l) : null,
                                      t != IntPtr.Zero ? Marshal.PtrToStringUTF8(t) : null);
         }

@@ -1,7 +1,4 @@
 using System;
-using System.Numerics;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace FenleVo
 {
