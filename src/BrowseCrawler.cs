@@ -53,7 +53,7 @@ public sealed class BrowseCrawler
     /// </summary>
     public Task<CrawlResult> CrawlAsync(
         string rootNodeId,
-        IProgress<(int categoriesSoFar, string? lastNodeId)>? progress = null,
+        IProgress<(int nodesSoFar, string? lastNodeId)>? progress = null,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(rootNodeId)) rootNodeId = "i=85"; // 默认从 Objects FOLDER 起始

@@ -196,17 +196,16 @@ public static class BrowseExtensions
         var dllType = System.Type.GetType("FenleVo.DLL");
         if (dllType is null) return Array.Empty<OpcUaReference>();
 
-        var cMethod = (System.Type)dllType;
-        var MGetCount = cMethod.GetMethod("GarlavexUa_BrowseResult_GetCount", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-        var MGetRef = cMethod.GetMethod("GarlavexUa_BrowseResult_GetReference", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-        var MGetBN = cMethod.GetMethod("GarlavexUa_Ref_GetBrowseName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-        var MGetDN = cMethod.GetMethod("GarlavexUa_Ref_GetDisplayName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-        var MGetNC = cMethod.GetMethod("GarlavexUa_Ref_GetNodeClass", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-        var MGetId = cMethod.GetMethod("GarlavexUa_Ref_GetNodeIdString", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+        var getCount = dllType.GetMethod("GarlavexUa_BrowseResult_GetCount", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+        var getReference = dllType.GetMethod("GarlavexUa_BrowseResult_GetReference", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+        var getBrowseName = dllType.GetMethod("GarlavexUa_Ref_GetBrowseName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+        var getDisplayName = dllType.GetMethod("GarlavexUa_Ref_GetDisplayName", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+        var getNodeClass = dllType.GetMethod("GarlavexUa_Ref_GetNodeClass", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+        var getNodeId = dllType.GetMethod("GarlavexUa_Ref_GetNodeIdString", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
 
-        if (MGetCount is null || MGetRef is null) return Array.Empty<OpcUaReference>();
+        if (getCount is null || getReference is null) return Array.Empty<OpcUaReference>();
 
-        uint count = (uint)MGetCount.Invoke(null, new object[] { browseResultPtr })!;
+        uint count = (uint)getCount.Invoke(null, new object[] { browseResultPtr })!;
         var list = new List<OpcUaReference>((int)count);
         const int bufLen = 256;
         // One 256-byte unmanaged buffer is reused for every node id. The id accessor returns
@@ -216,19 +215,19 @@ public static class BrowseExtensions
         {
             for (uint i = 0; i < count; i++)
             {
-                var refPtr = (IntPtr)MGetRef.Invoke(null, new object[] { browseResultPtr, i })!;
+                var refPtr = (IntPtr)getReference.Invoke(null, new object[] { browseResultPtr, i })!;
                 // Zero reference pointers are skipped, so the list can hold fewer than count
                 // entries. A missing name or class accessor leaves that field null or zero.
                 if (refPtr == IntPtr.Zero) continue;
                 string? bn = null, dn = null;
                 int nc = 0;
-                if (MGetBN is not null) bn = Marshal.PtrToStringUTF8((IntPtr)MGetBN.Invoke(null, new object[] { refPtr })!);
-                if (MGetDN is not null) dn = Marshal.PtrToStringUTF8((IntPtr)MGetDN.Invoke(null, new object[] { refPtr })!);
-                if (MGetNC is not null) nc = (int)MGetNC.Invoke(null, new object[] { refPtr })!;
+                if (getBrowseName is not null) bn = Marshal.PtrToStringUTF8((IntPtr)getBrowseName.Invoke(null, new object[] { refPtr })!);
+                if (getDisplayName is not null) dn = Marshal.PtrToStringUTF8((IntPtr)getDisplayName.Invoke(null, new object[] { refPtr })!);
+                if (getNodeClass is not null) nc = (int)getNodeClass.Invoke(null, new object[] { refPtr })!;
                 string? nidStr = null;
-                if (MGetId is not null)
+                if (getNodeId is not null)
                 {
-                    int rc = (int)MGetId.Invoke(null, new object[] { refPtr, buf, bufLen })!;
+                    int rc = (int)getNodeId.Invoke(null, new object[] { refPtr, buf, bufLen })!;
                     if (rc != 0) nidStr = Marshal.PtrToStringUTF8(buf);
                 }
                 list.Add(new OpcUaReference { NodeId = nidStr, BrowseName = bn, DisplayName = dn, NodeClass = (NodeClass)nc });

@@ -304,8 +304,8 @@ namespace FenleVo
             if (!string.IsNullOrEmpty(clientCertificatePassword))
             {
                 // 字段名为 client_key_path，实际作私钥 PEM 路径
-                _certPasswordPtr         = Marshal.StringToCoTaskMemUTF8(clientCertificatePassword);
-                cfg.client_key_path      = _certPasswordPtr;
+                _clientKeyPathPtr        = Marshal.StringToCoTaskMemUTF8(clientCertificatePassword);
+                cfg.client_key_path      = _clientKeyPathPtr;
             }
 
             if (!string.IsNullOrEmpty(serverCertificatePath))
@@ -726,14 +726,14 @@ namespace FenleVo
                 try
                 {
                     if (evPtr == IntPtr.Zero) return;
-                    var ua = Marshal.PtrToStructure<DLL.GarlavexUaEvent>(evPtr);
+                    var ev = Marshal.PtrToStructure<DLL.GarlavexUaEvent>(evPtr);
                     var args = new EventArrivedEventArgs
                     {
-                        Severity = ua.severity,
-                        Message  = ua.message != IntPtr.Zero ? Marshal.PtrToStringUTF8(ua.message) : null,
-                        SourceName = ua.source_name != IntPtr.Zero ? Marshal.PtrToStringUTF8(ua.source_name) : null,
-                        Time = ua.time > 0 ? DateTime.FromFileTimeUtc(ua.time) : null,
-                        EventType = ua.event_type != IntPtr.Zero ? Marshal.PtrToStringUTF8(ua.event_type) : null
+                        Severity = ev.severity,
+                        Message  = ev.message != IntPtr.Zero ? Marshal.PtrToStringUTF8(ev.message) : null,
+                        SourceName = ev.source_name != IntPtr.Zero ? Marshal.PtrToStringUTF8(ev.source_name) : null,
+                        Time = ev.time > 0 ? DateTime.FromFileTimeUtc(ev.time) : null,
+                        EventType = ev.event_type != IntPtr.Zero ? Marshal.PtrToStringUTF8(ev.event_type) : null
                     };
                     sub.RaiseEvent(args);
                 }
@@ -1317,7 +1317,7 @@ namespace FenleVo
             if (_userPtr != IntPtr.Zero) { Marshal.FreeCoTaskMem(_userPtr); _userPtr = IntPtr.Zero; }
             if (_pwdPtr != IntPtr.Zero) { Marshal.FreeCoTaskMem(_pwdPtr); _pwdPtr = IntPtr.Zero; }
             if (_certPathPtr != IntPtr.Zero) { Marshal.FreeCoTaskMem(_certPathPtr); _certPathPtr = IntPtr.Zero; }
-            if (_certPasswordPtr != IntPtr.Zero) { Marshal.FreeCoTaskMem(_certPasswordPtr); _certPasswordPtr = IntPtr.Zero; }
+            if (_clientKeyPathPtr != IntPtr.Zero) { Marshal.FreeCoTaskMem(_clientKeyPathPtr); _clientKeyPathPtr = IntPtr.Zero; }
             if (_serverCertPathPtr != IntPtr.Zero) { Marshal.FreeCoTaskMem(_serverCertPathPtr); _serverCertPathPtr = IntPtr.Zero; }
 
             lock (s_initLock)
@@ -1328,7 +1328,7 @@ namespace FenleVo
             }
         }
         // ===================== 私有字段 =====================
-        private nint _endpointPtr, _policyPtr, _userPtr, _pwdPtr, _certPathPtr, _certPasswordPtr, _serverCertPathPtr;
+        private nint _endpointPtr, _policyPtr, _userPtr, _pwdPtr, _certPathPtr, _clientKeyPathPtr, _serverCertPathPtr;
         private DLL.OnSessionStateChange _stateCallback;
         private SessionState _lastState;
         private bool _disposed = false;
@@ -1573,16 +1573,16 @@ namespace FenleVo
                 if (arr == IntPtr.Zero || cnt == 0) return list;
                 for (uint i = 0; i < cnt; i++)
                 {
-                    IntPtr dv = Marshal.ReadIntPtr(arr, (int)i * IntPtr.Size);
-                    if (dv == IntPtr.Zero) continue;
-                    var events = Marshal.PtrToStructure<DLL.GarlavexUaEvent>(dv);
+                    IntPtr evPtr = Marshal.ReadIntPtr(arr, (int)i * IntPtr.Size);
+                    if (evPtr == IntPtr.Zero) continue;
+                    var ev = Marshal.PtrToStructure<DLL.GarlavexUaEvent>(evPtr);
                     list.Add(new HistoryEventArgs
                     {
-                        Severity = events.severity,
-                        Message = events.message != IntPtr.Zero ? Marshal.PtrToStringUTF8(events.message) : null,
-                        SourceName = events.source_name != IntPtr.Zero ? Marshal.PtrToStringUTF8(events.source_name) : null,
-                        Time = events.time > 0 ? DateTime.FromFileTimeUtc(events.time) : null,
-                        EventType = events.event_type != IntPtr.Zero ? Marshal.PtrToStringUTF8(events.event_type) : null
+                        Severity = ev.severity,
+                        Message = ev.message != IntPtr.Zero ? Marshal.PtrToStringUTF8(ev.message) : null,
+                        SourceName = ev.source_name != IntPtr.Zero ? Marshal.PtrToStringUTF8(ev.source_name) : null,
+                        Time = ev.time > 0 ? DateTime.FromFileTimeUtc(ev.time) : null,
+                        EventType = ev.event_type != IntPtr.Zero ? Marshal.PtrToStringUTF8(ev.event_type) : null
                     });
                 }
             }

@@ -605,8 +605,8 @@ namespace FenleVo
                         var bs = ReadUaByteString(br);
                         // Opaque identifiers are rendered as Base64 after "b="; a null byte string
                         // gives an empty identifier.
-                        string hex = bs == null ? "" : Convert.ToBase64String(bs);
-                        return ns == 0 ? $"b={hex}" : $"ns={ns};b={hex}";
+                        string base64 = bs == null ? "" : Convert.ToBase64String(bs);
+                        return ns == 0 ? $"b={base64}" : $"ns={ns};b={base64}";
                     }
                 default:
                     throw new System.IO.InvalidDataException($"NodeId encoding 0x{byte0:X2} 不识别");
@@ -652,8 +652,8 @@ namespace FenleVo
                 case 5:
                     {
                         ushort ns = br.ReadUInt16(); var bs = ReadUaByteString(br);
-                        string hex = bs == null ? "" : Convert.ToBase64String(bs);
-                        innerNodeId = ns == 0 ? $"b={hex}" : $"ns={ns};b={hex}"; break;
+                        string base64 = bs == null ? "" : Convert.ToBase64String(bs);
+                        innerNodeId = ns == 0 ? $"b={base64}" : $"ns={ns};b={base64}"; break;
                     }
                 default:
                     throw new System.IO.InvalidDataException($"ExpandedNodeId encoding 0x{byte0:X2} 不识别");

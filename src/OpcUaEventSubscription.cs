@@ -159,17 +159,17 @@ namespace FenleVo
 
                     // 尝试构造 3+ 参数调用: (handle, mi, filterJson) 或 (handle, mi, filterJson, len)
                     string json = SerializeSelectClauses(filter);
-                    var args = m.GetParameters();
+                    var ps = m.GetParameters();
                     object[] callArgs;
-                    if (args.Length == 3 && args[2].ParameterType == typeof(string))
+                    if (ps.Length == 3 && ps[2].ParameterType == typeof(string))
                         callArgs = new object[] { _container.Handle, mi, json };
-                    else if (args.Length == 4)
+                    else if (ps.Length == 4)
                     {
                         callArgs = new object[] { _container.Handle, mi, json, json?.Length ?? 0 };
                     }
                     else
                     {
-                        detail = $"{methodName} 参数个数={args.Length} 不匹配预期";
+                        detail = $"{methodName} 参数个数={ps.Length} 不匹配预期";
                         continue;
                     }
 

@@ -496,10 +496,10 @@ public sealed class OpcUaSubscription : IDisposable
                 // ---- 重新添加缓存中的 MI ----
                 int recovered = 0;
                 int failed    = 0;
-                var pairs = new List<MonitoredItemSpec>(_miCache.Values);
+                var specs = new List<MonitoredItemSpec>(_miCache.Values);
                 _miCache.Clear();
                 _itemsByHandle.Clear();
-                foreach (var spec in pairs)
+                foreach (var spec in specs)
                 {
                     try
                     {
