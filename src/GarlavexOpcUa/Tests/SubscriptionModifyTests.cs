@@ -1,5 +1,4 @@
-
-namespace GarlavexOpcUa.Tests;
+namespace FenleVo.Tests;
 
 /// <summary>Subscription Modify 对象与等值契约。</summary>
 public sealed class SubscriptionModifyRequestRecordTests
@@ -74,15 +73,14 @@ public sealed class SubscriptionModifyRequestRecordTests
 }
 
 /// <summary>Republish 与多 MI ModifyMonitoredItems 的成功路径。</summary>
-public sealed class SubscriptionModify_SqliteBackedTests
+public sealed class SubscriptionModifyOnServerTests
 {
     private const string Endpoint = "opc.tcp://127.0.0.1:48500";
-    private const string NeedsSubscriptions = "Needs the stand-in's subscriptions (data and event subscriptions issue)";
 
     [Fact]
     public void Republish_DoesNotThrow_AfterPublishSettles()
     {
-        using var ua = new FenleVo.GarlavexOpcUa(Endpoint);
+        using var ua = new GarlavexOpcUa(Endpoint);
         ua.Connect();
         using var sub = ua.CreateSubscription(500.0);
         sub.Add("i=2259");
@@ -94,7 +92,7 @@ public sealed class SubscriptionModify_SqliteBackedTests
     [Fact]
     public void ModifyMonitoredItems_BatchUpdate_RevisesEveryIntervalAndQueue()
     {
-        using var ua = new FenleVo.GarlavexOpcUa(Endpoint);
+        using var ua = new GarlavexOpcUa(Endpoint);
         ua.Connect();
         using var sub = ua.CreateSubscription(250.0);
         uint mi1 = sub.Add("i=2259");
